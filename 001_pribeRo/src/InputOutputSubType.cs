@@ -1,0 +1,124 @@
+using System.ComponentModel;
+using Newtonsoft.Json;
+using SQLite;
+using Xamarin.Forms;
+
+namespace pribeRo
+{
+    /// <summary>
+    /// SQLite-net row for a subtype of an input or output type, bound to views for selection.
+    /// Selected is a stored column, so a selection is written with the row.
+    /// </summary>
+    public class InputOutputSubType : IObject, INotifyPropertyChanged
+    {
+        #region Private variables
+
+        private int _id;
+        private int _rowId;
+        private int _inputOutputTypeId;
+        private string _name;
+        private string _description;
+        private bool _selected;
+
+        #endregion
+
+        #region Property
+
+        [PrimaryKey]
+        [AutoIncrement]
+        public int Id
+        {
+            set
+            {
+                _id = value;
+                OnPropertyChanged("Id");
+            }
+            get => _id;
+        }
+
+        /// <summary>
+        /// Unique index: inserting a second row with the same RowId fails with a constraint error.
+        /// InputOutput.RowId has no such rule.
+        /// </summary>
+        [Unique]
+        public int RowId
+        {
+            set
+            {
+                _rowId = value;
+                OnPropertyChanged("RowId");
+            }
+            get => _rowId;
+        }
+
+        public int InputOutputTypeId
+        {
+            set
+            {
+                _inputOutputTypeId = value;
+                OnPropertyChanged("InputOutputTypeId");
+            }
+            get => _inputOutputTypeId;
+        }
+
+        public string Name
+        {
+            set
+            {
+                _name = value;
+                OnPropertyChanged("Name");
+            }
+            get => _name;
+        }
+
+        public string Description
+        {
+            set
+            {
+                _description = value;
+                OnPropertyChanged("Description");
+            }
+            get => _description;
+        }
+
+        public bool Selected
+        {
+            set
+            {
+                _selected = value;
+                OnPropertyChanged("Selected");
+            }
+            get => _selected;
+        }
+
+        /// <summary>
+        /// controller.png for InputOutputTypeId 1 and or2.png for any other value, the same pair
+        /// InputOutput.ImageSource uses for ImageNumber 33. Not stored, and changing
+        /// InputOutputTypeId does not raise "ImageSource".
+        /// </summary>
+        [Ignore]
+        public ImageSource ImageSource
+        {
+            get
+            {
+                if (this.InputOutputTypeId == 1)
+                {
+                    return ImageSource.FromFile("controller.png");
+                }
+                return ImageSource.FromFile("or2.png");
+            }
+        }
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        protected void OnPropertyChanged(string propertyName)
+        {
+            // The delegate is copied so that a handler removed between the check and the call
+            // cannot cause a NullReferenceException.
+            PropertyChangedEventHandler handler = PropertyChanged;
+            if (handler != null) handler(this, new PropertyChangedEventArgs(propertyName));
+        }
+
+        #endregion
+    }
+}

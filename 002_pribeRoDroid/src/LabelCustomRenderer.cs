@@ -1,0 +1,107 @@
+using System;
+using System.ComponentModel;
+using Android.Content;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+
+namespace pribeRo.Droid
+{
+    class LabelCustomRenderer : LabelRenderer
+    {
+
+        static object _lock = new object();
+
+     
+
+        /// <summary>
+        /// These are static, so every instance shares the last measured font size and parent size.
+        /// </summary>
+        static double fontSize;
+        static SizeRequest parentSizeBefore;
+        volatile bool widthIsCalc;
+        volatile bool heightIsCalc;
+
+        public LabelCustomRenderer(Context context) : base (context)
+        {
+            widthIsCalc = false;
+            heightIsCalc = false;
+
+        }
+
+        protected override void OnElementChanged(ElementChangedEventArgs<Label> e)
+        {
+            base.OnElementChanged(e);
+
+            // One line keeps the measured width equal to the full text width, which the shrink
+            // loop relies on.
+            Control.SetSingleLine(true);
+            Control.SetLines(1);
+
+        }
+
+        protected override void OnElementPropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            base.OnElementPropertyChanged(sender, e);
+
+            lock (_lock)
+            {
+                if (e.PropertyName.Equals("WIDTH",
+           StringComparison.CurrentCultureIgnoreCase))
+                {
+
+                    var label = (Label)Element;
+                    if (Element != null)
+                    {
+
+                        fontSize = label.FontSize;
+                        // The parent must be a StackLayout, otherwise the cast gives null and
+                        // Measure throws.
+                        parentSizeBefore = (label.Parent as StackLayout).Measure(double.PositiveInfinity,
+                                                                                 double.PositiveInfinity);
+
+
+                        // Width -1 means not laid out yet, so nothing shrinks; otherwise the font
+                        // drops 0.5 per step, e.g. 14 to 12.5 in three steps.
+                        while (label.Width > -1 &&
+                            label.Width < label.Measure(double.PositiveInfinity, double.PositiveInfinity).Request.Width)
+                        {
+                            label.FontSize -= .5;
+                        }
+
+                        widthIsCalc = true;
+                    }
+
+
+                }
+
+                if (e.PropertyName.Equals("Height",
+          StringComparison.CurrentCultureIgnoreCase))
+                {
+                    heightIsCalc = true;
+                }
+
+                // The flags are never reset, so every later property change adds margin again.
+                if(widthIsCalc && heightIsCalc)
+                {
+                    var label = (Label)Element;
+
+                    var newParentSize = (label.Parent as StackLayout).Measure(double.PositiveInfinity,
+                                                                                        double.PositiveInfinity);
+
+                    var margin = label.Margin;
+                    // Half the height lost goes to each side, e.g. parent 40 before and 34 after
+                    // adds 3 top and bottom.
+                    var deltaH = (parentSizeBefore.Request.Height - newParentSize.Request.Height) / 2.0;
+
+                    margin.Bottom += deltaH;
+                    margin.Top += deltaH;
+
+                    label.Margin = margin;
+                }
+
+            }
+
+           
+        }
+    }
+}

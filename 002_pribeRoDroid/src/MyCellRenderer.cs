@@ -1,0 +1,18 @@
+using Android.Content;
+using Android.Views;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+
+namespace pribeRo.Droid
+{
+    class MyCellRenderer : ViewCellRenderer
+    {
+        protected override global::Android.Views.View GetCellCore(Cell item, global::Android.Views.View convertView, ViewGroup parent, Context context)
+        {
+            // Passes the base cell view through unchanged, so cells look as with the default
+            // renderer.
+            var view = base.GetCellCore(item, convertView, parent, context);
+            return view;
+        }
+    }
+}

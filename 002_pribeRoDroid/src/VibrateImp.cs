@@ -1,0 +1,27 @@
+using System.Threading.Tasks;
+using Android.App;
+using Android.Content;
+using Android.OS;
+using pribeRo;
+
+namespace pribeRo.Droid
+{
+    class VibrateImp : IVibrate
+    {
+
+
+        public void Vibrate()
+        {
+            Task.Factory.StartNew(() =>
+            {
+                // Runs on a worker task so the caller is not held up while the vibrator service is
+                // fetched and started.
+                Vibrator vibrator = (Vibrator)Application.Context.GetSystemService(Context.VibratorService);
+                // A single 50 ms pulse; -1 selects the device's default amplitude.
+                VibrationEffect v = VibrationEffect.CreateOneShot(50, -1);
+                vibrator.Vibrate(v);
+            });
+        }
+
+    }
+}
