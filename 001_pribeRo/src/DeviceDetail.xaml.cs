@@ -1,3 +1,4 @@
+using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using SQLite;
@@ -8,13 +9,34 @@ namespace pribeRo
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class DeviceDetail : BackButtonContentPage
     {
+        public EventHandler DeviceChanged;
+
+        public EventHandler UserDissmis;
+
         public DeviceDetail()
         { 
             InitializeComponent();
+            btnPin.Clicked += (sender, e) => popupLayout1.Show();
+            btnSave.Clicked += BtnSave_Clicked;
+            btnCancel.Clicked += BtnCancel_Clicked;
             // The template is given as a factory, so each popup display builds a fresh grid with
             // its own Entry instead of reusing one shared view.
             popupLayout1.PopupView.ContentTemplate = new DataTemplate(LoadDataTemplate);
             BindingContext = DeviceManager.SelectedDevice;
+        }
+
+        private async void BtnCancel_Clicked(object sender, EventArgs e)
+        {
+            btnCancel.IsEnabled = false;
+            UserDissmis?.Invoke(BindingContext, EventArgs.Empty);
+            await Navigation.PopAsync();
+        }
+
+        private async void BtnSave_Clicked(object sender, EventArgs e)
+        {
+            btnSave.IsEnabled = false;
+            DeviceChanged?.Invoke(BindingContext, EventArgs.Empty);
+            await Navigation.PopAsync();
         }
 
         private object LoadDataTemplate()
@@ -31,7 +53,7 @@ namespace pribeRo
             var serverUrl = new Entry { StyleId="serverUrl", TextColor = Color.FromRgba(0, 0, 0, 1), VerticalOptions = LayoutOptions.Center, Margin = new Thickness(0, 0, 20,0), BackgroundColor = Color.Transparent,  FontSize = 12 };
             // The binding has no explicit source, so it resolves against the popup's inherited
             // binding context, which is set to the selected device on line 19.
-            serverUrl.SetBinding(Entry.TextProperty, "Password");
+            serverUrl.SetBinding(Entry.TextProperty, "Login");
             grid.Children.Add(serverUrl, 1, 0);
            
             return grid;

@@ -281,15 +281,17 @@ namespace pribeRo
                             App.nAdapter = null;
                         }
                         // Missing settings, or missing server or port for the chosen mode, stop
-                        // here with a message, and the state stays at WaitingForNetworkAction.
+                        // here with a message, and the state goes back to WaitingForUserAction.
                         if (settings == null)
                         {
                             MakeLayoutNormalWithMessage("Molimo pritisnite u desnom gornjem uglu na kotačić i popunite postavke aplikacije!");
+                            currentState = (int)NETWORK_STATUS.WaitingForUserAction;
                         }
                         else if ((settings.LocalNetwork != 1 && (String.IsNullOrEmpty(settings.ServerURL) || settings.TcpPort == 0)) ||
                                 (settings.LocalNetwork == 1 && settings.PortInLocalNetwork == 0))
                         {
                             MakeLayoutNormalWithMessage("Molimo unesite url i port servera!");
+                            currentState = (int)NETWORK_STATUS.WaitingForUserAction;
                         }
                         else if (settings.LocalNetwork != 1)
                         {

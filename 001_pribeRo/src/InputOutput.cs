@@ -16,6 +16,16 @@ namespace pribeRo
     /// </summary>
     public class InputOutput : IObject, INotifyPropertyChanged
     {
+        /// <summary>
+        /// TypeId values: 1 output, 2 input, 3 temperature sensor.
+        /// </summary>
+        public enum TYPE
+        {
+            OUTPUT = 1,
+            INPUT = 2,
+            TEMP = 3
+        }
+
         #region Private variables
 
         private int _id;

@@ -4,7 +4,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Xamarin.Forms.PlatformConfiguration;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
-using Syncfusion.SfListView.XForms;
 
 namespace pribeRo
 {
@@ -108,7 +107,7 @@ namespace pribeRo
 		{
             base.OnSizeAllocated(width, height);
 
-            if (Device.RuntimePlatform == "iOS")
+            if (Xamarin.Forms.Device.RuntimePlatform == "iOS")
             {
                 // The content grid is inset by the iOS safe area so the title and buttons stay
                 // clear of the notch and the home indicator.

@@ -93,7 +93,7 @@ namespace pribeRo
         protected override void OnSizeAllocated(double width, double height)
         {
             base.OnSizeAllocated(width, height);
-            if (Device.RuntimePlatform == Device.iOS)
+            if (Xamarin.Forms.Device.RuntimePlatform == Xamarin.Forms.Device.iOS)
             {
                 // Only on iOS is the content pushed inside the safe area, replacing the fixed top
                 // margin of 20 set in XAML.

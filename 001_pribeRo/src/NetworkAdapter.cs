@@ -39,7 +39,7 @@ namespace pribeRo
         public int serverPort;
         Thread threadListener;
         ClientWraper wraper;
-        OfflineClientWraper wraperOffline;
+        ClientWraper wraperOffline;
         AsynchronousSocketListener listener;
         public bool usingOffline;
         public NetworkAdapter(Device device, string serverURL, int serverPORT, bool offline = false)
@@ -96,12 +96,12 @@ namespace pribeRo
                 // This pause gives the listener thread time to start before the local client
                 // connects.
                 Thread.Sleep(500);
-                wraperOffline = new OfflineClientWraper(serverUrl, serverPort);
+                wraperOffline = new ClientWraper(serverUrl, serverPort, true);
                 // In offline mode, the successful client connection is only logged. The app hears
                 // about it through the listener's successfullyConnected.
                 wraperOffline.successfullyConnected += offlineConnectedClient;
                 wraperOffline.errorDuringConnection += ConnectionError;
-                wraperOffline.startConnection();
+                wraperOffline.startConnectionSearch();
 
 
             }
@@ -893,7 +893,7 @@ namespace pribeRo
         }
 
         //METHOD FOR OUTPUT SETTING
-        public async Task SendNewOutputState(InputOutput inputOutput, bool secondTimeout)
+        public async Task SendNewOutputState(InputOutput inputOutput, bool secondTimeout = false)
         {
 
             // Only outputs (TypeId 1) are switched. Any other type queues nothing.

@@ -73,7 +73,7 @@ namespace pribeRo
         {
             base.OnSizeAllocated(width, height);
 
-            if (Device.RuntimePlatform == "iOS")
+            if (Xamarin.Forms.Device.RuntimePlatform == "iOS")
             {
                 // This runs on every size change, so the top and bottom margins follow the current
                 // safe-area insets, such as after a rotation.
@@ -113,7 +113,7 @@ namespace pribeRo
             var msg = (OneSignalMessages)menu.CommandParameter;
             if (App.Db.DeleteMessage(msg.Id) == 1)
             {
-                Device.BeginInvokeOnMainThread(async () =>
+                Xamarin.Forms.Device.BeginInvokeOnMainThread(async () =>
                 {
                     DependencyService.Get<IToast>().ShortAlert("Poruka alarma uspješno obrisana!");
                 });
@@ -124,7 +124,7 @@ namespace pribeRo
             }
             else
             {
-                Device.BeginInvokeOnMainThread(async () =>
+                Xamarin.Forms.Device.BeginInvokeOnMainThread(async () =>
                 {
                     DependencyService.Get<IToast>().ShortAlert("Poruka alarma nije obrisana! Molimo pokušajte ponovno!");
                 });

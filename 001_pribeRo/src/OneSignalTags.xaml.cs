@@ -51,7 +51,7 @@ namespace pribeRo
 					}
 				}
 
-				if (Device.RuntimePlatform == Device.iOS)
+				if (Xamarin.Forms.Device.RuntimePlatform == Xamarin.Forms.Device.iOS)
 				{
 					// On iOS, closing the modal makes this page appear again. The handler is
 					// detached while the modal is open and reattached in Disappearing, which keeps
@@ -67,7 +67,7 @@ namespace pribeRo
 					// Dozvoljavamo ponovni otvaranje prozora
 					isToolBarClicked = false;
 
-					if (Device.RuntimePlatform == Device.iOS)
+					if (Xamarin.Forms.Device.RuntimePlatform == Xamarin.Forms.Device.iOS)
 					{
 						Appearing += OneSignalTags_Appearing;
 					}
@@ -82,7 +82,7 @@ namespace pribeRo
 				await Navigation.PopModalAsync();
 			};
 
-			if (Device.RuntimePlatform == Device.iOS)
+			if (Xamarin.Forms.Device.RuntimePlatform == Xamarin.Forms.Device.iOS)
 			{
 				// On iOS the clear button is hidden and its handler is never attached.
 				btnClearNotification.IsVisible = false;
@@ -102,7 +102,7 @@ namespace pribeRo
 		{
 			base.OnSizeAllocated(width, height);
 
-			if (Device.RuntimePlatform == Device.iOS)
+			if (Xamarin.Forms.Device.RuntimePlatform == Xamarin.Forms.Device.iOS)
 			{
 				var safe = Xamarin.Forms.PlatformConfiguration.iOSSpecific.Page.SafeAreaInsets(On<Xamarin.Forms.PlatformConfiguration.iOS>());
 
@@ -133,7 +133,7 @@ namespace pribeRo
 					return;
 				}
 				
-				if(Device.RuntimePlatform == Device.iOS)
+				if(Xamarin.Forms.Device.RuntimePlatform == Xamarin.Forms.Device.iOS)
 				{
 					progressBar.IsRunning = true;
 
@@ -171,7 +171,7 @@ namespace pribeRo
 			// This runs on a pool thread, so sleeping here does not block the UI. Everything after
 			// it is marshalled back to the main thread.
 			Thread.Sleep(20000);
-			Device.BeginInvokeOnMainThread(async () =>
+			Xamarin.Forms.Device.BeginInvokeOnMainThread(async () =>
 			{
 				try
 				{
@@ -306,7 +306,7 @@ namespace pribeRo
 			OneSignalTag oneSignalTag = (OneSignalTag)((MenuItem)sender).CommandParameter;
 			await OneSignal.Default.DeleteTag(oneSignalTag.SavedName);
 
-			if (Device.RuntimePlatform == Device.iOS)
+			if (Xamarin.Forms.Device.RuntimePlatform == Xamarin.Forms.Device.iOS)
 			{
 				progressBar.IsRunning = true;
 

@@ -7,6 +7,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 using Xamarin.Forms.Xaml;
+using NavigationPage = Xamarin.Forms.NavigationPage;
 
 namespace pribeRo
 {
@@ -162,7 +163,7 @@ namespace pribeRo
 
             // Only iOS needs the safe-area margins so content avoids the notch and home indicator;
             // they are recomputed on every size change, e.g. after rotation.
-            if (Device.RuntimePlatform == "iOS")
+            if (Xamarin.Forms.Device.RuntimePlatform == "iOS")
             {
                 var safeInsets = this.On<iOS>().SafeAreaInsets();
                 ContentGrid.Margin = new Thickness(0, safeInsets.Top, 0, safeInsets.Bottom);
@@ -228,7 +229,7 @@ namespace pribeRo
 
         void GoPrivacy(object sender, EventArgs e)
         {
-            Device.OpenUri(new Uri("http://privacy.example"));
+            Xamarin.Forms.Device.OpenUri(new Uri("http://privacy.example"));
         }
     }
 }

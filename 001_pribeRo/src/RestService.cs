@@ -7,7 +7,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
 
-namespace pribeRo
+namespace pribeRo.Services
 {
 	class RestService
     {
@@ -25,17 +25,21 @@ namespace pribeRo
 			try
 			{
 				RestUrl = "http://" + settings.RESTServerIP + ":" + settings.RESTServerPort + "/api/";
+				// The client takes its address, headers and buffer size only before its first request.
+				if (client.BaseAddress == null)
+				{
 				client.BaseAddress = new Uri(RestUrl);
 				client.DefaultRequestHeaders
 			  .Accept
 			  .Add(new MediaTypeWithQualityHeaderValue("application/json"));//ACCEPT header
+				client.MaxResponseContentBufferSize = 5242880;
+				}
 				var request = new HttpRequestMessage()
 				{
 					RequestUri = new Uri(RestUrl + "Temperature" + "?serialNumber=" + serialNumber + "&signalId=" + signalId),
 					Method = HttpMethod.Post,
 				};
 				request.Content = new StringContent("{\"userName\":\"demo.user\",\"password\":\"PASSWORD_PLACEHOLDER\", \"dateTimeFrom\":\"" + dateTimeFrom + "\", \"dateTimeUntil\":\"" + dateTimeUntil + "\"}", Encoding.UTF8, "application/json");
-				client.MaxResponseContentBufferSize = 5242880;
 				var response = await client.SendAsync(request);
 				if (response.IsSuccessStatusCode)
 				{

@@ -25,7 +25,7 @@ namespace pribeRo
         public void triggerEvent(object sender, EventArgs e)
         {
             // Marshals to the UI thread so handlers may touch views, and returns before they run.
-            Device.BeginInvokeOnMainThread(() => MyOnLongPress?.Invoke(sender, e));
+            Xamarin.Forms.Device.BeginInvokeOnMainThread(() => MyOnLongPress?.Invoke(sender, e));
         }
 
         /// <summary>

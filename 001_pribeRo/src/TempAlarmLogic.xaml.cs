@@ -130,7 +130,7 @@ namespace pribeRo
         {
             base.OnSizeAllocated(width, height);
 
-            if (Device.RuntimePlatform == Device.iOS)
+            if (Xamarin.Forms.Device.RuntimePlatform == Xamarin.Forms.Device.iOS)
             {
                 // Replaces the XAML top margin of 20 with the device safe-area insets on iOS.
                 var safeInsets = On<Xamarin.Forms.PlatformConfiguration.iOS>().SafeAreaInsets();
