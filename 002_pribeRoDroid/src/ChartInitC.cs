@@ -1,5 +1,6 @@
 using pribeRo.Utils;
 
+[assembly: Xamarin.Forms.Dependency(typeof(pribeRo.Droid.ChartInitC))]
 namespace pribeRo.Droid
 {
 	class ChartInitC : IChartInit

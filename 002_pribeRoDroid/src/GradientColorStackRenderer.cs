@@ -4,6 +4,7 @@ using Android.Graphics;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(pribeRo.GradientColorStack), typeof(pribeRo.Droid.GradientColorStackRenderer))]
 namespace pribeRo.Droid
 {
     public class GradientColorStackRenderer : VisualElementRenderer<Xamarin.Forms.StackLayout>

@@ -4,6 +4,7 @@ using Android.Content;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(pribeRo.MyLabel), typeof(pribeRo.Droid.LabelCustomRenderer))]
 namespace pribeRo.Droid
 {
     class LabelCustomRenderer : LabelRenderer

@@ -3,6 +3,7 @@ using Android.Views;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportCell(typeof(pribeRo.MyCell), typeof(pribeRo.Droid.MyCellRenderer))]
 namespace pribeRo.Droid
 {
     class MyCellRenderer : ViewCellRenderer

@@ -2,6 +2,7 @@ using System.IO;
 using System.Threading.Tasks;
 using Android.Content;
 
+[assembly: Xamarin.Forms.Dependency(typeof(pribeRo.Droid.PicturePickerImplementation))]
 namespace pribeRo.Droid
 {
     internal class PicturePickerImplementation : IPicturePicker

@@ -5,7 +5,6 @@ using Android.OS;
 using Android.Runtime;
 using Android.Views;
 using Android.Widget;
-using pribeRo.Hacks;
 using System;
 using System.Diagnostics;
 using System.Threading.Tasks;
@@ -14,6 +13,7 @@ using Xamarin.Forms.Platform.Android;
 using Debug = System.Diagnostics.Debug;
 using View = Android.Views.View;
 
+[assembly: ExportRenderer(typeof(pribeRo.StackLayoutLongPress), typeof(pribeRo.Droid.StackLayoutCustomRenderer))]
 namespace pribeRo.Droid
 {
     /// <summary>

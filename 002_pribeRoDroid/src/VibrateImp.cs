@@ -4,6 +4,7 @@ using Android.Content;
 using Android.OS;
 using pribeRo;
 
+[assembly: Xamarin.Forms.Dependency(typeof(pribeRo.Droid.VibrateImp))]
 namespace pribeRo.Droid
 {
     class VibrateImp : IVibrate

@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using AndroidHost;
+using Controller;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace pribeRo.Tests
+{
+    /// <summary>
+    /// One run of the app as a user has it: the Controller on free loopback ports, the phone
+    /// stand-in started from the head's launcher activity in a fresh ANDROID_DATA, and commands
+    /// typed on its text screen.
+    /// </summary>
+    public abstract class AppTest : IDisposable
+    {
+        // The proxy setting is read once per process, so the logger keeps one port for every test.
+        static readonly int HttpPort = FreePort();
+
+        static AppTest()
+        {
+            Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + HttpPort);
+            Environment.SetEnvironmentVariable("no_proxy", "127.0.0.1,localhost");
+        }
+
+        protected readonly Simulator Controller;
+        protected readonly string DataDir;
+        protected Phone Phone;
+
+        protected AppTest()
+        {
+            DataDir = Path.Combine(Path.GetTempPath(), "pribeRo-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(DataDir);
+            Controller = new Simulator(0, HttpPort, Path.Combine(AppContext.BaseDirectory, "devices"),
+                new Dictionary<int, int> { { 123, 0 }, { 456, 0 } });
+            Controller.Start();
+            StartApp();
+        }
+
+        protected void StartApp()
+        {
+            Phone = Phone.Start(DataDir, TextWriter.Null);
+            Phone.Mark();
+            Expect("== Moji uređaji ==");
+        }
+
+        static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        /// <summary>Types the commands; the following Expect looks only at what is printed after them.</summary>
+        protected void Do(params string[] commands)
+        {
+            Phone.Mark();
+            foreach (string c in commands)
+            {
+                Phone.Send(c);
+            }
+        }
+
+        protected void Expect(string text, int seconds = 30)
+        {
+            Assert.True(Phone.WaitFor(text, TimeSpan.FromSeconds(seconds)),
+                "not printed: " + text + "\n" + string.Join("\n", Phone.Lines.Skip(Math.Max(0, Phone.Lines.Count - 40))));
+        }
+
+        /// <summary>Fills the settings page (open by itself on a first run) and saves it.</summary>
+        protected void SaveSettings(bool localNetwork = false, int? lanPort = null)
+        {
+            Expect("== ", 10);
+            Do("type serverUrl 127.0.0.1", "type port " + Controller.RelayPort,
+               "type RESTserverUrl 127.0.0.1", "type RESTserverPort " + Controller.HttpPort,
+               "type devicePortInLocal " + (lanPort ?? Controller.LanPort(123)));
+            if (localNetwork)
+            {
+                Do("toggle useOffline");
+            }
+            Do("tap Spremi");
+            Expect("Uspješno pohranjeno u bazu!");
+        }
+
+        /// <summary>Adds a device through the relay server, as the Dodaj toolbar item does.</summary>
+        protected void AddDevice(int serial = 123, string pin = "1234")
+        {
+            Do("tap Dodaj");
+            Expect("sheet: Izaberite akciju:");
+            Do("answer Dohvati uređaj preko vanjskog servera", "type deviceId " + serial, "type devicePassword " + pin, "tap Spremi");
+            Expect("Uređaj uspješno dohvaćen!");
+        }
+
+        public virtual void Dispose()
+        {
+            Phone.Stop();
+            Controller.Stop();
+            try { Directory.Delete(DataDir, true); } catch (IOException) { }
+        }
+    }
+}
