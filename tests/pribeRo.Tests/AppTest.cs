@@ -47,6 +47,8 @@ namespace pribeRo.Tests
             Phone = Phone.Start(DataDir, TextWriter.Null);
             Phone.Mark();
             Expect("== Moji uređaji ==");
+            // The list refuses its toolbar until the status sweep of its first appearing is done.
+            Expect("Stanje uređaja uspješno ažurirano!");
         }
 
         static int FreePort()
@@ -87,6 +89,7 @@ namespace pribeRo.Tests
             }
             Do("tap Spremi");
             Expect("Uspješno pohranjeno u bazu!");
+            Do("answer OK");
         }
 
         /// <summary>Adds a device through the relay server, as the Dodaj toolbar item does.</summary>
@@ -98,8 +101,20 @@ namespace pribeRo.Tests
             Expect("Uređaj uspješno dohvaćen!");
         }
 
+        /// <summary>
+        /// Leaves the app with the back button, as a user would, so its static worker threads end
+        /// before the next test starts another App in this process.
+        /// </summary>
         public virtual void Dispose()
         {
+            for (int i = 0; i < 8 && Phone.IsRunning; i++)
+            {
+                // A worker waiting for a device status must not keep the list page's Join waiting.
+                DeviceList.cannOpenNexTView.Set();
+                Phone.Mark();
+                Phone.Send("back");
+                Phone.WaitFor("app finished", TimeSpan.FromSeconds(2));
+            }
             Phone.Stop();
             Controller.Stop();
             try { Directory.Delete(DataDir, true); } catch (IOException) { }
