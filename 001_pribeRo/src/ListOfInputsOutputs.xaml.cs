@@ -426,6 +426,7 @@ namespace pribeRo
 						}
 						break;
 					case APPLICATION_STATE.RefreshError:
+						EnableListAndRemoveProgressBar();
 						writeToUI("Greška prilikom ažuriranja podataka");
 						currentAppState = APPLICATION_STATE.WaitingForAction;
 						break;
