@@ -2020,6 +2020,7 @@ namespace pribeRo
 										// number.
 										inputOutput.CurrentStateValue = i + 1 < node.ChildNodes.Count ? float.Parse(node.ChildNodes[i + 1].InnerText.Replace(",", "."), CultureInfo.InvariantCulture).ToString("n1") + "°C" : "0";
 										Logger.WriteTofile(inputOutput.Name, inputOutput.CurrentStateValue);
+										App.Db.UpdateInputOutput(inputOutput);
 										if (tryOnView)
 										{
 											updateIfViewIsOn(inputOutput);
