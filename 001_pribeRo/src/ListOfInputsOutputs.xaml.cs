@@ -745,7 +745,8 @@ namespace pribeRo
 
 		/// <summary>
 		/// Called from OnAppearing. After a pause the link is rebuilt; otherwise only temperature
-		/// polling restarts. Offline pages do neither.
+		/// polling restarts, directly, so that a send an editor queued just before closing keeps its
+		/// state. Offline pages do neither.
 		/// </summary>
 		public async void WakeUpFromPause()
 		{
@@ -757,7 +758,7 @@ namespace pribeRo
 				}
 				else
 				{
-					currentAppState = APPLICATION_STATE.StartGettingTemperature;
+					App.nAdapter?.startGettingTempValue();
 				}
 			}
 		}
@@ -771,9 +772,10 @@ namespace pribeRo
 			}
 			base.OnAppearing();
 			// One worker per process because workerThread is static. A new one starts only if the
-			// previous thread has ended.
+			// previous thread has ended, and then idle, since the last page may have left ExitThread.
 			if (workerThread == null || !workerThread.IsAlive == true)
 			{
+				currentAppState = APPLICATION_STATE.WaitingForAction;
 				workerThread = new Thread(new ThreadStart(ApplicationStateMachine));
 				workerThread.Start();
 			}
