@@ -1431,8 +1431,8 @@ namespace pribeRo
 
 
 		/// <summary>
-		/// Resets all press and send flags and reloads everything for the device from the database.
-		/// Tiles appear in PositionIndexInApp order.
+		/// Resets all press and send flags and settings mode, and reloads everything for the device
+		/// from the database. Tiles appear in PositionIndexInApp order.
 		/// </summary>
 		public void initList(Device device)
 		{
@@ -1441,6 +1441,7 @@ namespace pribeRo
 			ErrorIndex = 0;
 			ErrorOccured = false;
 			CanPressAgain = true;
+			SettingsActivated = false;
 			selectedDevice = device;
 			isModalOpen = false;
 
