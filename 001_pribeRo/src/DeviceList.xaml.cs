@@ -408,8 +408,9 @@ namespace pribeRo
                         currentState = (int)NETWORK_STATUS.WaitingForUserAction;
                         break;
                     case (int)NETWORK_STATUS.GetDeviceDb:
-                        App.nAdapter.sendGetDB();
+                        // Set before sending, so a fast reply's CheckVersion is not overwritten.
                         currentState = (int)NETWORK_STATUS.WaitingForNetworkAction;
+                        App.nAdapter.sendGetDB();
                         break;
                     case (int)NETWORK_STATUS.CheckVersion:
                         // The stored version is compared with the one the device just sent. -1
