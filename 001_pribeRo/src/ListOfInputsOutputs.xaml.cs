@@ -708,8 +708,8 @@ namespace pribeRo
 						break;
 					case APPLICATION_STATE.SendNewInputOutputConfiguration:
 						changedInputOutput.TypeOfCommandSended = 2;
-						await App.nAdapter.SendNewInputOutputConfiguration(changedInputOutput);
 						currentAppState = APPLICATION_STATE.WaitingForResponse;
+						await App.nAdapter.SendNewInputOutputConfiguration(changedInputOutput);
 						break;
 					case APPLICATION_STATE.SendIOConfigurationSucceeded:
 						CanPressAgain = true;
@@ -722,8 +722,8 @@ namespace pribeRo
 						writeToUI("Konfiguracija nije uspješno spremljena, molimo pokušajte ponovno!");
 						break;
 					case APPLICATION_STATE.SendDb:
-						App.nAdapter.SendNewDb(selectedDevice.RowId);
 						currentAppState = APPLICATION_STATE.WaitingForResponse;
+						App.nAdapter.SendNewDb(selectedDevice.RowId);
 						break;
 					case APPLICATION_STATE.SendDbSucceeded:
 						writeToUI("Konfiguracija uspješno spremljena!");
