@@ -16,6 +16,8 @@ namespace AndroidHost
             while (phone.IsRunning && (line = Console.ReadLine()) != null)
                 phone.Send(line);
             phone.Stop();
+            // The app's own worker threads would keep the process alive.
+            Environment.Exit(0);
         }
     }
 }
