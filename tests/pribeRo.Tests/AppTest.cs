@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
 using AndroidHost;
 using Controller;
 using Xunit;
@@ -40,6 +42,20 @@ namespace pribeRo.Tests
                 new Dictionary<int, int> { { 123, 0 }, { 456, 0 } });
             Controller.Start();
             StartApp();
+        }
+
+        static void EndWorker(Type page, string thread, string state)
+        {
+            const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Static;
+            var worker = (Thread)page.GetField(thread, flags).GetValue(null);
+            FieldInfo field = page.GetField(state, flags);
+            object exit = field.FieldType.IsEnum ? Enum.Parse(field.FieldType, "ExitThread") : (object)28;
+            for (int i = 0; i < 100 && worker != null && worker.IsAlive; i++)
+            {
+                field.SetValue(null, exit);
+                DeviceList.cannOpenNexTView.Set();
+                worker.Join(50);
+            }
         }
 
         protected void StartApp()
@@ -102,19 +118,16 @@ namespace pribeRo.Tests
         }
 
         /// <summary>
-        /// Leaves the app with the back button, as a user would, so its static worker threads end
-        /// before the next test starts another App in this process.
+        /// Ends the app's static workers (the device list's and the device page's) and its link, so
+        /// the next test's App runs alone in this process. Back is not used here: pressed while the
+        /// list's worker ends a step, it waits for that worker for good.
         /// </summary>
         public virtual void Dispose()
         {
-            for (int i = 0; i < 8 && Phone.IsRunning; i++)
-            {
-                // A worker waiting for a device status must not keep the list page's Join waiting.
-                DeviceList.cannOpenNexTView.Set();
-                Phone.Mark();
-                Phone.Send("back");
-                Phone.WaitFor("app finished", TimeSpan.FromSeconds(2));
-            }
+            App.nAdapter?.Close();
+            App.nAdapter = null;
+            EndWorker(typeof(ListOfInputsOutputs), "workerThread", "currentAppState");
+            EndWorker(typeof(DeviceList), "mainThread", "currentState");
             Phone.Stop();
             Controller.Stop();
             try { Directory.Delete(DataDir, true); } catch (IOException) { }

@@ -75,6 +75,7 @@ namespace pribeRo.Tests
             Assert.StartsWith(DataDir, log);
             OpenKuca();
             // The page opens with the readings of the status asked before it (stored, then shown).
+            WaitUntil(() => Phone.Lines.SkipWhile(l => l != "== Kuca ==").Count() > 10, "the page printed");
             Assert.Contains("item: 21.5°C | Dnevna soba (temp.png)", Phone.Lines.SkipWhile(l => l != "== Kuca ==").Take(11));
             WaitForRequest("T");
             Assert.Equal(Grey, Bar("Ulazna vrata"));
