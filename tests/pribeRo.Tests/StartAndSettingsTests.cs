@@ -105,7 +105,10 @@ namespace pribeRo.Tests
         {
             DeviceAdded();
             OpenDevice123();
-            var worker = (Thread)typeof(ListOfInputsOutputs).GetField("workerThread", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            FieldInfo field = typeof(ListOfInputsOutputs).GetField("workerThread", BindingFlags.NonPublic | BindingFlags.Static);
+            Thread worker = null;
+            // The page is printed just before it gets Appearing, which starts its worker.
+            Assert.True(SpinWait.SpinUntil(() => (worker = (Thread)field.GetValue(null))?.IsAlive == true, TimeSpan.FromSeconds(10)));
             Do("back");
             Expect("== Moji uređaji ==");
             // Only the page's CustomBackButtonAction ends its worker; a plain pop leaves it running.
