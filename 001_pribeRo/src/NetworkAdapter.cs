@@ -168,7 +168,7 @@ namespace pribeRo
         }
         public void ConnectionError(object sender, EventArgs args)
         {
-            errorDuringConnection?.Invoke(sender, args);
+            errorDuringConnection?.Invoke(device, args);
         }
         /// <summary>
         /// Each request below creates a new Reponse (status 0, message null) tagged by Request, and
