@@ -150,6 +150,7 @@ namespace Controller
 
         void SetDown(SimDevice d, bool down)
         {
+            bool wasDown = d.Down;
             d.Down = down;
             if (!down)
             {
@@ -157,10 +158,17 @@ namespace Controller
                 List<IPAddress> peers;
                 lock (_sync) { peers = _cutPeers.Where(p => p.Key == d.Serial).Select(p => p.Value).Distinct().ToList(); _cutPeers.RemoveAll(p => p.Key == d.Serial); }
                 foreach (var p in peers) _ = Callback(d, p);
+                if (wasDown && !_stopped)
+                {
+                    var l = Listen(d.LanPort, out _);                      // its LAN port answers again
+                    lock (_sync) _lan[d.Serial] = l;
+                    _ = AcceptLoop(l, c => LanConnection(d, c));
+                }
                 return;
             }
             lock (_sync)
             {
+                try { _lan[d.Serial].Stop(); } catch { }                   // unreachable: its LAN port refuses connections
                 foreach (var l in _callbacks.Where(l => l.Device == d).ToList()) { _cutPeers.Add(new KeyValuePair<int, IPAddress>(d.Serial, l.Peer)); l.Close(); }
                 foreach (var c in _lanConns.Where(c => (c.Client?.LocalEndPoint as IPEndPoint)?.Port == d.LanPort).ToList()) try { c.Close(); } catch { }
             }
@@ -348,6 +356,7 @@ namespace Controller
             {
                 TcpClient c;
                 try { c = await l.AcceptTcpClientAsync(); }
+                catch (InvalidOperationException) { return; }             // this listener was stopped
                 catch (Exception) { if (_stopped) return; continue; }
                 c.NoDelay = true;
                 _ = Task.Run(async () => { try { await serve(c); } catch (Exception e) { Say("error: " + e.Message); try { c.Close(); } catch { } } });
