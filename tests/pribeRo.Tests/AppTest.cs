@@ -50,11 +50,13 @@ namespace pribeRo.Tests
             var worker = (Thread)page.GetField(thread, flags).GetValue(null);
             FieldInfo field = page.GetField(state, flags);
             object exit = field.FieldType.IsEnum ? Enum.Parse(field.FieldType, "ExitThread") : (object)28;
-            for (int i = 0; i < 100 && worker != null && worker.IsAlive; i++)
+            // After an await the list's worker goes on on the thread pool, with its thread ended, so
+            // the state is set at least once and the loop is given time to see it.
+            for (int i = 0; i < 100 && (i < 6 || (worker != null && worker.IsAlive)); i++)
             {
                 field.SetValue(null, exit);
                 DeviceList.cannOpenNexTView.Set();
-                worker.Join(50);
+                Thread.Sleep(50);
             }
         }
 
