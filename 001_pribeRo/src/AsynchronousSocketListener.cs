@@ -943,7 +943,8 @@ namespace pribeRo
 			if (!StopSending && !StopAskingForTemp)
 			{
 				GetTemperatureValue();
-				sendTemperatureTimmer.Start(temperatureRequestTime);
+				// Closing the link clears the timer, and a tick may already be on its way here.
+				sendTemperatureTimmer?.Start(temperatureRequestTime);
 			}
 		}
 	}

@@ -354,8 +354,8 @@ namespace pribeRo
                         }
                         break;
                     case (int)NETWORK_STATUS.NeedToSendNewPassword:
-                        App.nAdapter.sendNewPassword(selectedDevice.Login);
                         currentState = (int)NETWORK_STATUS.WaitingForNetworkAction;
+                        App.nAdapter.sendNewPassword(selectedDevice.Login);
                         break;
                     case ((int)NETWORK_STATUS.UpdatePasswordFailed):
                         if (App.nAdapter != null)
@@ -2219,7 +2219,9 @@ namespace pribeRo
 
         /// <summary>
         /// Stops the worker before leaving. The worker exits on its next pass (within about 50 ms),
-        /// unless it is blocked in WaitOne, and Join waits for it.
+        /// unless it is blocked in WaitOne. After an await it runs on the thread pool and
+        /// mainThread has ended, so ExitThread is set either way, and Join waits only while it is
+        /// still on its own thread.
         /// </summary>
         protected override bool OnBackButtonPressed()
         {
@@ -2236,9 +2238,9 @@ namespace pribeRo
             }
             if (mainThread != null)
             {
+                currentState = (int)NETWORK_STATUS.ExitThread;
                 if (mainThread.IsAlive || mainThread.ThreadState != System.Threading.ThreadState.Stopped)
                 {
-                    currentState = (int)NETWORK_STATUS.ExitThread;
                     mainThread.Join();
                 }
             }

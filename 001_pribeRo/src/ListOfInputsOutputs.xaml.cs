@@ -634,8 +634,8 @@ namespace pribeRo
 						if (App.nAdapter != null) //ovo ce se izvrsiti kod upaljaca i motora, jer je korisnik pokrenuo opciju promjena temperature
 						{
 							DisableListAndOpenProgressBar();
-							App.nAdapter.getLogic(2, selectedLogic.Index);
 							currentAppState = APPLICATION_STATE.WaitingForResponse;
+							App.nAdapter.getLogic(2, selectedLogic.Index);
 						}
 						else
 						{
@@ -683,8 +683,8 @@ namespace pribeRo
 							List<Logic> alarmLogic = App.Db.GetLogicForDeviceOfType(selectedDevice.RowId, selectedLogic.LogicType).ToList();
 							int au = alarmLogic.Count;
 							selectedLogic.TypeOfCommandSended = 2;
-							App.nAdapter.SendLogicConfiguration(selectedLogic, au);
 							currentAppState = APPLICATION_STATE.WaitingForResponse;
+							App.nAdapter.SendLogicConfiguration(selectedLogic, au);
 						}
 						break;
 					case APPLICATION_STATE.SendLogicSucceeded:

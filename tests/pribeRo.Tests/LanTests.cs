@@ -1,0 +1,144 @@
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace pribeRo.Tests
+{
+    /// <summary>
+    /// LAN mode (issue #6): the phone listens on 32345, dials the device's LAN port with the
+    /// handshake, and the device calls back; the requests then travel over that call-back link.
+    /// </summary>
+    public class LanTests : AppTest
+    {
+        readonly ConcurrentQueue<string> log = new ConcurrentQueue<string>();
+
+        public LanTests()
+        {
+            Controller.Log += log.Enqueue;
+        }
+
+        /// <summary>Whether device 123 got the request, over its LAN call-back link or through the relay.</summary>
+        protected bool Received(string request, bool overLan) =>
+            log.Contains("123 <- " + request + (overLan ? "   [lan]" : ""));
+
+        static void Dbg(string where)
+        {
+            var f = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public;
+            string v(string n) { var fi = typeof(DeviceList).GetField(n, f); return fi == null ? "?" : "" + fi.GetValue(null); }
+            System.Console.WriteLine("DBG " + where + " state=" + v("currentState") + " canPress=" + v("canPressAgain") + " tb=" + v("isToolBarClicked") + " nAdapter=" + (App.nAdapter != null));
+        }
+
+        /// <summary>
+        /// The list ignores a tap while its worker still finishes the last action (closing its
+        /// link, after the toast), and shows nothing for it: tap again, as a user would.
+        /// </summary>
+        protected void TapUntil(string target, string text)
+        {
+            for (int i = 0; i < 10; i++)
+            {
+                Do("tap " + target);
+                if (Phone.WaitFor(text, System.TimeSpan.FromSeconds(3))) return;
+            }
+            Expect(text, 1);
+        }
+
+        protected void AddDeviceOverLan(string pin, string ip)
+        {
+            Dbg("add");
+            TapUntil("Dodaj", "sheet: Izaberite akciju:");
+            Do("answer Dohvati uređaj preko LAN-a", "type deviceId 123", "type devicePassword " + pin,
+               "type deviceAddress " + ip, "tap Spremi");
+        }
+
+        /// <summary>Lokalna mreža on with that LAN port setting, and device 123 stored.</summary>
+        protected void LanModeWithDevice(int lanPort)
+        {
+            SaveSettings(localNetwork: true, lanPort: lanPort);
+            Do("tap Zatvori");
+            AddDevice();
+            Dbg("tap");
+        }
+
+        [Fact]
+        public void J05_AddDeviceOverLan_RowAppearsFetchedOverTheLanLink()
+        {
+            SaveSettings();
+            Do("tap Zatvori");
+            AddDeviceOverLan("1234", "127.0.0.1");
+            Expect("Uređaj uspješno dohvaćen!");
+            Expect("item: Kuca | 123");
+            Assert.True(Received("<GET_ALL>", overLan: true));
+        }
+
+        [Fact]
+        public void J07_OpenDeviceOverLan_PageShowsTilesFromTheLanLink()
+        {
+            LanModeWithDevice(Controller.LanPort(123));
+            TapUntil("Kuca", "toast: Izabrani je LAN mode!");
+            Expect("== Kuca ==");
+            Expect("°C | Dnevna soba");
+            Assert.True(Received("<BAZA?>", overLan: true));
+            Assert.True(Received("?", overLan: true));
+            Assert.False(Received("?", overLan: false));
+        }
+
+        [Fact]
+        public void J37_PauseAndResumeOverLan_ReconnectsOverTheLanLink()
+        {
+            LanModeWithDevice(Controller.LanPort(123));
+            TapUntil("Kuca", "toast: Izabrani je LAN mode!");
+            Expect("°C | Dnevna soba");
+            int before = log.Count;
+            Do("sleep");
+            // The phone stays in the background a moment, as a user's pause does.
+            Thread.Sleep(1000);
+            Do("resume");
+            Expect("Ponovno spojen sa uređajem!");
+            var after = log.Skip(before).ToList();
+            Assert.Contains("123 lan: handshake from 127.0.0.1", after);
+            Assert.Contains("123 <- L1234   [lan]", after);
+        }
+
+        [Fact]
+        public void LanAdd_WrongPinOrNoDeviceAtTheAddress_RefusedAndTheNextAddWorks()
+        {
+            SaveSettings();
+            Do("tap Zatvori");
+            AddDeviceOverLan("9999", "127.0.0.1");
+            Expect("toast: Pogrešan PIN!");
+            AddDeviceOverLan("1234", "127.0.0.2");
+            Expect("toast: Greška u komunikaciji sa serverom");
+            Assert.False(Received("<GET_ALL>", overLan: true));
+            // Both failures must have let port 32345 go, or this add could not listen for the call-back.
+            AddDeviceOverLan("1234", "127.0.0.1");
+            Expect("item: Kuca | 123");
+        }
+
+        [Fact]
+        public void LanOpen_DeviceUnreachable_OpensTheOfflinePage()
+        {
+            LanModeWithDevice(Controller.LanPort(123));
+            Controller.Command("down 123");
+            TapUntil("Kuca", "toast: Izabrani je LAN mode!");
+            Expect("toolbar: OFFLINE MODE");
+            Expect("== Kuca ==");
+        }
+
+        [Fact]
+        public void LanOpen_LanPortSettingZero_RefusedAndTheListStaysUsable()
+        {
+            LanModeWithDevice(0);
+            TapUntil("Kuca", "toast: Molimo unesite url i port servera!");
+            TapUntil("Postavke", "entry serverUrl: 127.0.0.1");
+        }
+
+        public override void Dispose()
+        {
+            base.Dispose();
+            // The app's LAN listener holds port 32345 while an adapter is open; the next test needs it.
+            App.nAdapter?.Close();
+            App.nAdapter = null;
+        }
+    }
+}
