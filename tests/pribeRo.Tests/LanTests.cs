@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading;
@@ -22,42 +23,41 @@ namespace pribeRo.Tests
         protected bool Received(string request, bool overLan) =>
             log.Contains("123 <- " + request + (overLan ? "   [lan]" : ""));
 
-        static void Dbg(string where)
-        {
-            var f = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public;
-            string v(string n) { var fi = typeof(DeviceList).GetField(n, f); return fi == null ? "?" : "" + fi.GetValue(null); }
-            System.Console.WriteLine("DBG " + where + " state=" + v("currentState") + " canPress=" + v("canPressAgain") + " tb=" + v("isToolBarClicked") + " nAdapter=" + (App.nAdapter != null));
-        }
-
         /// <summary>
-        /// The list ignores a tap while its worker still finishes the last action (closing its
-        /// link, after the toast), and shows nothing for it: tap again, as a user would.
+        /// The list ignores a tap, and shows nothing for it, while its worker still ends the last
+        /// action (it closes the link after the toast): tap again, as a user would.
         /// </summary>
         protected void TapUntil(string target, string text)
         {
             for (int i = 0; i < 10; i++)
             {
                 Do("tap " + target);
-                if (Phone.WaitFor(text, System.TimeSpan.FromSeconds(3))) return;
+                if (Phone.WaitFor(text, TimeSpan.FromSeconds(3))) return;
             }
             Expect(text, 1);
         }
 
+        /// <summary>Waits until the list takes the next action, so no action is still ending when the test leaves.</summary>
+        protected void WaitForIdleList()
+        {
+            TapUntil("Postavke", "entry serverUrl:");
+            Do("tap Zatvori");
+        }
+
         protected void AddDeviceOverLan(string pin, string ip)
         {
-            Dbg("add");
             TapUntil("Dodaj", "sheet: Izaberite akciju:");
             Do("answer Dohvati uređaj preko LAN-a", "type deviceId 123", "type devicePassword " + pin,
                "type deviceAddress " + ip, "tap Spremi");
         }
 
-        /// <summary>Lokalna mreža on with that LAN port setting, and device 123 stored.</summary>
-        protected void LanModeWithDevice(int lanPort)
+        /// <summary>Lokalna mreža on, and device 123 added over the LAN, as a LAN-only user has it.</summary>
+        protected void LanModeWithDevice()
         {
-            SaveSettings(localNetwork: true, lanPort: lanPort);
+            SaveSettings(localNetwork: true, lanPort: Controller.LanPort(123));
             Do("tap Zatvori");
-            AddDevice();
-            Dbg("tap");
+            AddDeviceOverLan("1234", "127.0.0.1");
+            Expect("Uređaj uspješno dohvaćen!");
         }
 
         [Fact]
@@ -69,12 +69,13 @@ namespace pribeRo.Tests
             Expect("Uređaj uspješno dohvaćen!");
             Expect("item: Kuca | 123");
             Assert.True(Received("<GET_ALL>", overLan: true));
+            WaitForIdleList();
         }
 
         [Fact]
         public void J07_OpenDeviceOverLan_PageShowsTilesFromTheLanLink()
         {
-            LanModeWithDevice(Controller.LanPort(123));
+            LanModeWithDevice();
             TapUntil("Kuca", "toast: Izabrani je LAN mode!");
             Expect("== Kuca ==");
             Expect("°C | Dnevna soba");
@@ -86,7 +87,7 @@ namespace pribeRo.Tests
         [Fact]
         public void J37_PauseAndResumeOverLan_ReconnectsOverTheLanLink()
         {
-            LanModeWithDevice(Controller.LanPort(123));
+            LanModeWithDevice();
             TapUntil("Kuca", "toast: Izabrani je LAN mode!");
             Expect("°C | Dnevna soba");
             int before = log.Count;
@@ -113,12 +114,13 @@ namespace pribeRo.Tests
             // Both failures must have let port 32345 go, or this add could not listen for the call-back.
             AddDeviceOverLan("1234", "127.0.0.1");
             Expect("item: Kuca | 123");
+            WaitForIdleList();
         }
 
         [Fact]
         public void LanOpen_DeviceUnreachable_OpensTheOfflinePage()
         {
-            LanModeWithDevice(Controller.LanPort(123));
+            LanModeWithDevice();
             Controller.Command("down 123");
             TapUntil("Kuca", "toast: Izabrani je LAN mode!");
             Expect("toolbar: OFFLINE MODE");
@@ -128,7 +130,9 @@ namespace pribeRo.Tests
         [Fact]
         public void LanOpen_LanPortSettingZero_RefusedAndTheListStaysUsable()
         {
-            LanModeWithDevice(0);
+            SaveSettings(localNetwork: true, lanPort: 0);
+            Do("tap Zatvori");
+            AddDevice();
             TapUntil("Kuca", "toast: Molimo unesite url i port servera!");
             TapUntil("Postavke", "entry serverUrl: 127.0.0.1");
         }
