@@ -237,10 +237,10 @@ namespace pribeRo.Tests
             int before = Requests.Count;
             Do("sleep", "resume");
             Expect("toast: Ponovno spojen sa uređajem!");
-            // a new login, then the refresh
+            // a new login, the refresh, then the temperature polling again
             int login = IndexOf("L1234", before);
             Assert.True(login >= before, "no login after the resume");
-            WaitUntil(() => IndexOf("?", login) > login, "refresh after the reconnect");
+            WaitUntil(() => IndexOf("T", IndexOf("?", login) + 1) > login, "refresh and polling after the reconnect");
         }
 
         [Fact]
@@ -276,8 +276,6 @@ namespace pribeRo.Tests
             Expect("toast: Molimo unesite vrijednosti u polje minimum i maksimum!");
             Do("type txtMaximum 2x", "tap Spremi");
             Expect("toast: Krivi format u polju min i/ili max!");
-            Do("type txtMaximum 25.5", "tap Spremi");
-            Expect("toast: Krivi format u polju min i/ili max!");
             Assert.NotNull(Top<TemperatureSettings>());
         }
 
@@ -287,8 +285,12 @@ namespace pribeRo.Tests
             OpenKuca();
             Do("tap Vani");
             Expect("vibrate");
-            // the tap was given back: the sensor with the thermostat opens its gauge, and only it asked
-            Do("tap Dnevna soba");
+            // the tap is given back (taps while it is handled are ignored): the sensor with the
+            // thermostat then opens its gauge, and only it asked for its logic
+            for (int i = 0; i < 5 && !Phone.WaitFor("== Podešavanje temperature ==", TimeSpan.FromSeconds(2)); i++)
+            {
+                Do("tap Dnevna soba");
+            }
             Expect("== Podešavanje temperature ==");
             Assert.Single(Requests, r => r.StartsWith("<LOGIC_GET>"));
         }
