@@ -421,8 +421,9 @@ namespace pribeRo
                         {
                             bool result = true;
                             // The dialog runs on the UI thread. Its callback sets the next state,
-                            // so the worker parks in WaitingForNetworkAction until the user
-                            // answers.
+                            // so the worker parks in WaitingForNetworkAction, set first, until the
+                            // user answers.
+                            currentState = (int)NETWORK_STATUS.WaitingForNetworkAction;
                             Xamarin.Forms.Device.BeginInvokeOnMainThread(async () =>
                             {
                                 result = await DisplayAlert("Konfiguracija!", "Konfiguracija je promjenjena od strane drugog korisnika, želite li preuzeti novu konfiguraciju?", "Da", "Ne");
@@ -440,7 +441,6 @@ namespace pribeRo
                                     currentState = (int)NETWORK_STATUS.OpenDevice;
                                 }
                             });
-                            currentState = (int)NETWORK_STATUS.WaitingForNetworkAction;
                         }
                         else
                         {

@@ -128,6 +128,9 @@ namespace pribeRo.Tests
         {
             App.nAdapter?.Close();
             App.nAdapter = null;
+            // A new process starts awake with no notification to open.
+            App.AppisInPause = false;
+            App.NextDeviceOpen = 0;
             EndWorker(typeof(ListOfInputsOutputs), "workerThread", "currentAppState");
             EndWorker(typeof(DeviceList), "mainThread", "currentState");
             Phone.Stop();

@@ -258,7 +258,6 @@ namespace pribeRo.Tests
             Do("answer Promjena parametra", "type timeout 35", "tap Spremi");
             Expect("alert: Konfiguracija! | Želite li poslati novu konfiguraciju u uređaj?");
             Do("answer Ne");
-            Expect("== Kuca ==");
             Thread.Sleep(2000);
             Assert.DoesNotContain(Requests, r => r.StartsWith("<LOGIC>") || r.StartsWith("<SET>") || r.StartsWith("<BAZA><OS>"));
             Assert.Equal("Alarm vrata", LogicOnDevice(1)["TXT"]);

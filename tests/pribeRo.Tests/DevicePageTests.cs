@@ -104,6 +104,9 @@ namespace pribeRo.Tests
         public void J23_RefreshFails_ToastAndTheListTakesTapsAgain()
         {
             OpenKuca();
+            // The page's first T is answered before the device goes down, or it heads the queue instead.
+            WaitForRequest("T");
+            Thread.Sleep(1000);
             Controller.Command("down 123");
             Do("tap Dodaj");
             Expect("toast: Greška prilikom ažuriranja podataka", 45);

@@ -109,6 +109,9 @@ namespace pribeRo.Tests
             Thread worker = null;
             // The page is printed just before it gets Appearing, which starts its worker.
             Assert.True(SpinWait.SpinUntil(() => (worker = (Thread)field.GetValue(null))?.IsAlive == true, TimeSpan.FromSeconds(10)));
+            // Back while the worker ends an opening step waits on it for good (a known risk), so the page is let settle.
+            Assert.True(SpinWait.SpinUntil(() => Controller.Device(123).Requests.Contains("T"), TimeSpan.FromSeconds(10)));
+            Thread.Sleep(1000);
             Do("back");
             Expect("== Moji uređaji ==");
             // Only the page's CustomBackButtonAction ends its worker; a plain pop leaves it running.
