@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Threading;
 using AndroidHost;
 using Controller;
+using Xamarin.Forms.Platform.Android.StandIn;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -92,6 +93,51 @@ namespace pribeRo.Tests
         {
             Assert.True(Phone.WaitFor(text, TimeSpan.FromSeconds(seconds)),
                 "not printed: " + text + "\n" + string.Join("\n", Phone.Lines.Skip(Math.Max(0, Phone.Lines.Count - 40))));
+        }
+
+        /// <summary>
+        /// The list refuses its toolbar, rows and context actions until its worker is idle again,
+        /// which happens just after the toast of the job before: the user tries again.
+        /// </summary>
+        protected void Retry(string command, string shows)
+        {
+            for (int i = 0; i < 10; i++)
+            {
+                Do(command);
+                if (Phone.WaitFor(shows, TimeSpan.FromSeconds(3))) return;
+            }
+            Expect(shows, 1);
+        }
+
+        protected static void WaitUntil(Func<bool> condition, string what, int seconds = 15)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < end, "timed out: " + what);
+                Thread.Sleep(100);
+            }
+        }
+
+        /// <summary>Reads the screen's elements on the main loop.</summary>
+        protected static T OnMain<T>(Func<T> read)
+        {
+            T value = default;
+            Emulator.Loop.Invoke(() => value = read());
+            return value;
+        }
+
+        /// <summary>The requests device 123 got, in order.</summary>
+        protected IReadOnlyList<string> Requests => Controller.Device(123).Requests;
+
+        /// <summary>Settings saved, device 123 "Kuca" added through the relay and its page open.</summary>
+        protected void OpenKuca()
+        {
+            SaveSettings();
+            Do("tap Zatvori");
+            AddDevice(123, "1234");
+            Retry("tap Kuca", "== Kuca ==");
+            Expect("item: Navodnjavanje");
         }
 
         /// <summary>Fills the settings page (open by itself on a first run) and saves it.</summary>

@@ -13,24 +13,7 @@ namespace pribeRo.Tests
     /// <summary>The editors of device 123 "Kuca"'s page, its gauge and chart, and pause/resume: J28-J37.</summary>
     public class DeviceEditorTests : AppTest
     {
-        IReadOnlyList<string> Requests => Controller.Device(123).Requests;
-
         IReadOnlyDictionary<string, string> LogicOnDevice(int id) => Controller.Device(123).LogicFields(id);
-
-        protected void OpenKuca()
-        {
-            SaveSettings();
-            Do("tap Zatvori");
-            AddDevice(123, "1234");
-            // The list takes a tap only once the previous link is closed, a moment after its toast.
-            for (int i = 0; i < 5; i++)
-            {
-                Do("tap Kuca");
-                if (Phone.WaitFor("== Kuca ==", TimeSpan.FromSeconds(3))) break;
-            }
-            Expect("== Kuca ==");
-            Expect("item: Navodnjavanje");
-        }
 
         /// <summary>Settings mode, a tap on the tile, and the chosen entry of its menu.</summary>
         protected void EditTile(string tile, string action)
@@ -40,23 +23,6 @@ namespace pribeRo.Tests
             Do("tap " + tile);
             Expect("sheet: Izaberite akciju:");
             Do("answer " + action);
-        }
-
-        protected static void WaitUntil(Func<bool> condition, string what, int seconds = 30)
-        {
-            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < end, "timed out: " + what);
-                Thread.Sleep(100);
-            }
-        }
-
-        protected static T OnMain<T>(Func<T> read)
-        {
-            T value = default;
-            Emulator.Loop.Invoke(() => value = read());
-            return value;
         }
 
         protected static T Top<T>() where T : Page => OnMain(() => Emulator.Screen.Chain().OfType<T>().LastOrDefault());
@@ -143,7 +109,7 @@ namespace pribeRo.Tests
             Do("tap Postavke");
             Expect("Deaktivirali ste mod postavki!");
             Do("tap Navodnjavanje");
-            WaitUntil(() => Requests.Contains("<EXT_CMD><ID>4</ID><CMD>START:3</CMD></EXT_CMD>"), "START:3");
+            WaitUntil(() => Requests.Contains("<EXT_CMD><ID>4</ID><CMD>START:3</CMD></EXT_CMD>"), "START:3", 30);
         }
 
         [Fact]
@@ -225,7 +191,7 @@ namespace pribeRo.Tests
                                                    ("Mjesec", DateTime.Now.AddMonths(-1)), ("Dan", DateTime.Today) })
             {
                 Do("tap " + button);
-                WaitUntil(() => Points() == Readings(from), button + ": " + Readings(from) + " points");
+                WaitUntil(() => Points() == Readings(from), button + ": " + Readings(from) + " points", 30);
             }
             Assert.True(Readings(DateTime.Now.AddDays(-7)) > Readings(DateTime.Today));
         }
@@ -240,7 +206,7 @@ namespace pribeRo.Tests
             // a new login, the refresh, then the temperature polling again
             int login = IndexOf("L1234", before);
             Assert.True(login >= before, "no login after the resume");
-            WaitUntil(() => IndexOf("T", IndexOf("?", login) + 1) > login, "refresh and polling after the reconnect");
+            WaitUntil(() => IndexOf("T", IndexOf("?", login) + 1) > login, "refresh and polling after the reconnect", 30);
         }
 
         [Fact]

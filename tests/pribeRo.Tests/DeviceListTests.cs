@@ -12,20 +12,6 @@ namespace pribeRo.Tests
     {
         const string Tag123 = "0000007B";
 
-        /// <summary>
-        /// The list refuses its toolbar, rows and context actions until its worker is idle again,
-        /// which happens just after the toast of the job before: the user tries again.
-        /// </summary>
-        void Retry(string command, string shows)
-        {
-            for (int i = 0; i < 10; i++)
-            {
-                Do(command);
-                if (Phone.WaitFor(shows, TimeSpan.FromSeconds(3))) return;
-            }
-            Expect(shows, 1);
-        }
-
         void Add(int serial, string pin)
         {
             Retry("tap Dodaj", "sheet: Izaberite akciju:");

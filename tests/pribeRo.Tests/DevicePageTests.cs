@@ -15,48 +15,10 @@ namespace pribeRo.Tests
     {
         static readonly Color Yellow = Color.Yellow, Grey = Color.FromHex("#515151");
 
-        void OpenKuca()
-        {
-            SaveSettings();
-            Do("tap Zatvori");
-            AddDevice(123, "1234");
-            TapKuca();
-        }
-
-        void TapKuca()
-        {
-            // The list takes a tap only once the previous link is closed, a moment after its toast.
-            for (int i = 0; i < 5; i++)
-            {
-                Do("tap Kuca");
-                if (Phone.WaitFor("== Kuca ==", TimeSpan.FromSeconds(3))) return;
-            }
-            Expect("== Kuca ==");
-        }
-
-        IReadOnlyList<string> Requests => Controller.Device(123).Requests;
-
-        static void WaitUntil(Func<bool> condition, string what, int seconds = 15)
-        {
-            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < end, "timed out: " + what);
-                Thread.Sleep(100);
-            }
-        }
-
         void WaitForRequest(string payload) => WaitUntil(() => Requests.Contains(payload), "device got " + payload);
 
         static IEnumerable<Element> Tree(Element e) =>
             new[] { e }.Concat(((IElementController)e).LogicalChildren.SelectMany(Tree));
-
-        static T OnMain<T>(Func<T> read)
-        {
-            T value = default;
-            Emulator.Loop.Invoke(() => value = read());
-            return value;
-        }
 
         static List<Element> Tiles() => OnMain(() => Emulator.Screen.Targets.Where(t => t.Kind == "tile").Select(t => t.Element).ToList());
 
@@ -192,7 +154,7 @@ namespace pribeRo.Tests
             Expect("toast: Aktivirali ste mod postavki!");
             Do("back");
             Expect("== Moji uređaji ==");
-            TapKuca();
+            Retry("tap Kuca", "== Kuca ==");
             Do("tap Grijanje");
             WaitForRequest("<OUTPUT><O><ID>1</ID><ACT>D</ACT><ST>0</ST></O></OUTPUT>");
         }

@@ -23,30 +23,16 @@ namespace pribeRo.Tests
         protected bool Received(string request, bool overLan) =>
             log.Contains("123 <- " + request + (overLan ? "   [lan]" : ""));
 
-        /// <summary>
-        /// The list ignores a tap, and shows nothing for it, while its worker still ends the last
-        /// action (it closes the link after the toast): tap again, as a user would.
-        /// </summary>
-        protected void TapUntil(string target, string text)
-        {
-            for (int i = 0; i < 10; i++)
-            {
-                Do("tap " + target);
-                if (Phone.WaitFor(text, TimeSpan.FromSeconds(3))) return;
-            }
-            Expect(text, 1);
-        }
-
         /// <summary>Waits until the list takes the next action, so no action is still ending when the test leaves.</summary>
         protected void WaitForIdleList()
         {
-            TapUntil("Postavke", "entry serverUrl:");
+            Retry("tap Postavke", "entry serverUrl:");
             Do("tap Zatvori");
         }
 
         protected void AddDeviceOverLan(string pin, string ip)
         {
-            TapUntil("Dodaj", "sheet: Izaberite akciju:");
+            Retry("tap Dodaj", "sheet: Izaberite akciju:");
             Do("answer Dohvati uređaj preko LAN-a", "type deviceId 123", "type devicePassword " + pin,
                "type deviceAddress " + ip, "tap Spremi");
         }
@@ -76,7 +62,7 @@ namespace pribeRo.Tests
         public void J07_OpenDeviceOverLan_PageShowsTilesFromTheLanLink()
         {
             LanModeWithDevice();
-            TapUntil("Kuca", "toast: Izabrani je LAN mode!");
+            Retry("tap Kuca", "toast: Izabrani je LAN mode!");
             Expect("== Kuca ==");
             Expect("°C | Dnevna soba");
             Assert.True(Received("<BAZA?>", overLan: true));
@@ -88,7 +74,7 @@ namespace pribeRo.Tests
         public void J37_PauseAndResumeOverLan_ReconnectsOverTheLanLink()
         {
             LanModeWithDevice();
-            TapUntil("Kuca", "toast: Izabrani je LAN mode!");
+            Retry("tap Kuca", "toast: Izabrani je LAN mode!");
             Expect("°C | Dnevna soba");
             int before = log.Count;
             Do("sleep");
@@ -122,7 +108,7 @@ namespace pribeRo.Tests
         {
             LanModeWithDevice();
             Controller.Command("down 123");
-            TapUntil("Kuca", "toast: Izabrani je LAN mode!");
+            Retry("tap Kuca", "toast: Izabrani je LAN mode!");
             Expect("toolbar: OFFLINE MODE");
             Expect("== Kuca ==");
         }
@@ -133,8 +119,8 @@ namespace pribeRo.Tests
             SaveSettings(localNetwork: true, lanPort: 0);
             Do("tap Zatvori");
             AddDevice();
-            TapUntil("Kuca", "toast: Molimo unesite url i port servera!");
-            TapUntil("Postavke", "entry serverUrl: 127.0.0.1");
+            Retry("tap Kuca", "toast: Molimo unesite url i port servera!");
+            Retry("tap Postavke", "entry serverUrl: 127.0.0.1");
         }
 
         public override void Dispose()
