@@ -90,8 +90,9 @@ namespace pribeRo
                         newSettings.PortInLocalNetwork = devicePort;
 
                         int ret = 0;
-                        // Decides between update and insert from what the constructor found; if
-                        // loading threw, an insert is attempted even when row 1 may exist.
+                        // Decides between update and insert from what the constructor found or a
+                        // successful save made; if loading threw, an insert is attempted even when
+                        // row 1 may exist.
                         if (settingsAllreadyExist)
                         {
                             ret = App.Db.UpdateSettings(newSettings);
@@ -108,6 +109,7 @@ namespace pribeRo
                         }
                         else
                         {
+                            settingsAllreadyExist = true;
                             await DisplayAlert("Pohranjivanje zapisa", "Uspješno pohranjeno u bazu!", "OK");
                         }
                     }

@@ -26,9 +26,12 @@ namespace pribeRo.Tests
         public void J02_EditSettings_SavedValuesShownAgain()
         {
             SaveSettings();
-            Do("tap Zatvori", "tap Postavke");
+            Do("type port 15003", "tap Spremi");
+            Expect("Uspješno pohranjeno u bazu!");
+            Do("answer OK", "tap Zatvori", "tap Postavke");
             Expect("entry serverUrl: 127.0.0.1");
-            Expect("entry port: " + Controller.RelayPort);
+            Expect("entry port: 15003");
+            Assert.Equal(15003, App.Db.GetSettings(1).TcpPort);
         }
 
         [Fact]

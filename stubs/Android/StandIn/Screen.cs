@@ -135,15 +135,17 @@ namespace Xamarin.Forms.Platform.Android.StandIn
             return true;
         }
 
+        /// <summary>What Forms on Android sends on pause and resume: Disappearing and Appearing to the main
+        /// page's current page only, whether or not a modal covers it; modal pages get none.</summary>
         public void Sleep()
         {
-            foreach (Page p in Enumerable.Reverse(appeared)) p.SendDisappearing();
-            appeared = new List<Page>();
+            App?.MainPage?.SendDisappearing();
             paused = true;
         }
 
         public void Resume()
         {
+            if (paused) App?.MainPage?.SendAppearing();
             paused = false;
             Refresh(false);
         }
