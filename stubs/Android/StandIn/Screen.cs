@@ -394,11 +394,14 @@ namespace Xamarin.Forms.Platform.Android.StandIn
 
         public Task<Page> PopModalAsync() => PopModalAsync(true);
 
+        /// <summary>As in Forms, the page under the popped modal gets Appearing as the pop ends, not at the
+        /// loop's next idle, so what runs after the await finds it already shown.</summary>
         public Task<Page> PopModalAsync(bool animated) => OnMain(() =>
         {
             if (modals.Count == 0) throw new InvalidOperationException("No modal page to pop.");
             Page page = modals[modals.Count - 1];
             modals.RemoveAt(modals.Count - 1);
+            Refresh(false);
             return page;
         });
 
