@@ -659,10 +659,11 @@ namespace pribeRo
                         break;
 
                     // Asks for all statuses, then blocks the worker until the device page's
-                    // handling (or a disconnect) sets cannOpenNexTView.
+                    // handling (or a disconnect) sets cannOpenNexTView. It is reset before the
+                    // send, so a fast reply's signal is not cleared.
                     case (int)NETWORK_STATUS.GetStatusForDevice:
-                        App.nAdapter.GetAllStatus();
                         cannOpenNexTView.Reset();
+                        App.nAdapter.GetAllStatus();
                         cannOpenNexTView.WaitOne();
                         currentState = (int)NETWORK_STATUS.OpenDeviceView;
                         break;
