@@ -15,10 +15,10 @@ namespace pribeRo.Droid
      
 
         /// <summary>
-        /// These are static, so every instance shares the last measured font size and parent size.
+        /// Each label keeps its own measured font size and parent size.
         /// </summary>
-        static double fontSize;
-        static SizeRequest parentSizeBefore;
+        double fontSize;
+        SizeRequest parentSizeBefore;
         volatile bool widthIsCalc;
         volatile bool heightIsCalc;
 
@@ -61,9 +61,10 @@ namespace pribeRo.Droid
                                                                                  double.PositiveInfinity);
 
 
-                        // Width -1 means not laid out yet, so nothing shrinks; otherwise the font
-                        // drops 0.5 per step, e.g. 14 to 12.5 in three steps.
-                        while (label.Width > -1 &&
+                        // Width -1 means not laid out yet and 0 collapsed or hidden, so nothing
+                        // shrinks; otherwise the font drops 0.5 per step, e.g. 14 to 12.5 in
+                        // three steps.
+                        while (label.Width > 0 &&
                             label.Width < label.Measure(double.PositiveInfinity, double.PositiveInfinity).Request.Width)
                         {
                             label.FontSize -= .5;
@@ -81,7 +82,8 @@ namespace pribeRo.Droid
                     heightIsCalc = true;
                 }
 
-                // The flags are never reset, so every later property change adds margin again.
+                // The flags are reset once the margin is added, so it is added once for each new
+                // width and height, against the parent size measured with that width.
                 if(widthIsCalc && heightIsCalc)
                 {
                     var label = (Label)Element;
@@ -98,6 +100,7 @@ namespace pribeRo.Droid
                     margin.Top += deltaH;
 
                     label.Margin = margin;
+                    widthIsCalc = heightIsCalc = false;
                 }
 
             }

@@ -12,6 +12,8 @@ namespace pribeRo.Droid
     [Activity(Theme = "@style/MainTheme.Splash", MainLauncher = true, NoHistory = true, LaunchMode = LaunchMode.SingleTop)]
     public class SplashActivity : Activity
     {
+        bool startupQueued;
+
         protected override void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
@@ -20,8 +22,10 @@ namespace pribeRo.Droid
         protected override void OnResume()
         {
             base.OnResume();
-            // OnResume runs again each time the activity returns to the foreground, so every
-            // resume starts another delayed launch of the main screen.
+            // OnResume runs again each time the activity returns to the foreground, so only the
+            // first resume starts the delayed launch of the main screen.
+            if (startupQueued) return;
+            startupQueued = true;
             Task startActivityTask = new Task(() => { SimulateStartup(); });
             startActivityTask.Start();
         }

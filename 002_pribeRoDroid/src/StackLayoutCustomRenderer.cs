@@ -53,7 +53,7 @@ namespace pribeRo.Droid
         private void Timmer_OnTimeOut(object sender, EventArgs e)
         {
             // The lock together with the Pressed check lets only one timeout raise the long press;
-            // later timeouts return until Pressed is cleared.
+            // later timeouts return until the next touch down clears Pressed.
             lock (_locker)
             {
                 if (Pressed)
@@ -74,9 +74,10 @@ namespace pribeRo.Droid
             base.OnElementChanged(e);
 
             var newElement = e.NewElement;
-            // When the element is detached, the cached reference is dropped so the handlers stop
-            // touching it.
-            if (newElement == null) element = null;
+            // The cached reference follows the new element, and is dropped when the element is
+            // detached so the handlers stop touching it. It stays null for a plain StackLayout,
+            // and every handler checks for null before using it.
+            element = newElement as StackLayoutLongPress;
 
 
             if (e.OldElement == null)
@@ -84,9 +85,6 @@ namespace pribeRo.Droid
                 // Focus in touch mode lets this view keep receiving touch events.
                 Focusable=true;
                 FocusableInTouchMode=true;
-                // Stays null for a plain StackLayout, and every handler checks for null before
-                // using it.
-                element = e.NewElement as StackLayoutLongPress;
             }
 
         }
@@ -124,6 +122,8 @@ namespace pribeRo.Droid
                         element.Opacity = 1f;
                     break;
                 case MotionEventActions.Down:
+                    // A new touch may raise a long press again.
+                    Pressed = false;
                     if (element != null)
                         StartAnimation();
                     break;
