@@ -121,8 +121,9 @@ namespace pribeRo
 
         /// <summary>
         /// A connect timeout (2 s here) makes Wait throw OperationCanceledException, which the
-        /// catch absorbs. The client is closed only if the caller's token was canceled. Otherwise
-        /// the half-built TcpClient remains and IsConnected reports false.
+        /// catch absorbs. The client is closed only if the caller's token was canceled or the TLS
+        /// handshake failed. Otherwise the half-built TcpClient remains and IsConnected reports
+        /// false.
         /// </summary>
         public async Task ConnectAsync(int port, string ip, String serialNumber, bool useSSL, CancellationToken cancellationToken = default(CancellationToken))
         {
@@ -168,7 +169,9 @@ namespace pribeRo
             }
             catch(Exception ex)
             {
-                CloseIfCanceled(cancellationToken).Wait();
+                // A failed TLS handshake closes the link, so no plain stream is left to send on.
+                if (this.useSSL && !(this.stream is SslStream)) this.Close().Wait();
+                else CloseIfCanceled(cancellationToken).Wait();
             }
         }
 
@@ -224,7 +227,9 @@ namespace pribeRo
             }
             catch (Exception ex)
             {
-                CloseIfCanceled(cancellationToken).Wait();
+                // A failed TLS handshake closes the link, so no plain stream is left to send on.
+                if (this.useSSL && !(this.stream is SslStream)) this.Close().Wait();
+                else CloseIfCanceled(cancellationToken).Wait();
             }
         }
 
@@ -279,7 +284,9 @@ namespace pribeRo
             }
             catch (Exception ex)
             {
-                CloseIfCanceled(cancellationToken).Wait();
+                // A failed TLS handshake closes the link, so no plain stream is left to send on.
+                if (this.useSSL && !(this.stream is SslStream)) this.Close().Wait();
+                else CloseIfCanceled(cancellationToken).Wait();
             }
         }
 
@@ -325,7 +332,9 @@ namespace pribeRo
             }
             catch (Exception ex)
             {
-                CloseIfCanceled(cancellationToken).Wait();
+                // A failed TLS handshake closes the link, so no plain stream is left to send on.
+                if (this.useSSL && !(this.stream is SslStream)) this.Close().Wait();
+                else CloseIfCanceled(cancellationToken).Wait();
             }
         }
 
@@ -369,7 +378,9 @@ namespace pribeRo
             }
             catch(Exception ex)
             {
-                CloseIfCanceled(cancellationToken).Wait();
+                // A failed TLS handshake closes the link, so no plain stream is left to send on.
+                if (this.useSSL && !(this.stream is SslStream)) this.Close().Wait();
+                else CloseIfCanceled(cancellationToken).Wait();
             }
         }
 
@@ -447,6 +458,7 @@ namespace pribeRo
         /// </summary>
         public async Task SendAsync(string data, Boolean isResponse, CancellationToken token = default(CancellationToken))
         {
+            byte[] byteData;
             if (data.Equals("REQUEST_FOR_CONNECTION"))
             {
                 byteData = new byte[] { 2, 255, 1, 170, 84, 3 };
@@ -459,8 +471,7 @@ namespace pribeRo
             {
                 byteData = makeByteArrayForSend(System.Text.Encoding.ASCII.GetBytes(data), isResponse);
             }
-            // byteData is an instance field, so concurrent sends on one client overwrite each
-            // other's buffer.
+            // byteData is local, so concurrent sends on one client each keep their own buffer.
             await this.stream.WriteAsync(byteData, 0, byteData.Length, token);
             await this.stream.FlushAsync(token);
         }
@@ -469,6 +480,7 @@ namespace pribeRo
         {
             try
             {
+                byte[] byteData;
                 System.Console.WriteLine("ŠALJEM "+DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss")+":" + data);
                 if (data.Equals("REQUEST_FOR_CONNECTION"))
                 {
@@ -598,19 +610,19 @@ namespace pribeRo
         public async Task RecieveOnline(CancellationToken token = default(CancellationToken))
         {
             token.Register(() => this.Close());
+            // Only one loop may run per client, because the parse counters and the length
+            // fields are shared instance state. A refused call leaves the running loop's flag as
+            // it is.
+            if (!IsConnected || IsReceiving)
+                return;
             try
             {
-                // Only one loop may run per client, because the parse counters and the length
-                // fields are shared instance state.
-                if (!IsConnected || IsReceiving)
-                    throw new InvalidOperationException();
-
                 IsReceiving = true;
 
                 byte[] buffer = new byte[this.bufferSize];
 
                 // Each pass starts a fresh frame. ReadAsync returning 0 (remote close) ends the
-                // inner loop, and any partial frame is dropped.
+                // inner loop, drops any partial frame and reports the link lost.
                 while (IsConnected)
                 {
                     Thread.Sleep(50);
@@ -625,7 +637,7 @@ namespace pribeRo
                     {
                         // Reads append after the bytes already buffered, so a frame split across
                         // reads is joined. When a frame fills the buffer, the count becomes 0 and
-                        // the loop stops as if the remote had closed.
+                        // the link is reported lost as if the remote had closed.
                         bytesRead = await stream.ReadAsync(buffer, nextMessageIterator, buffer.Length - nextMessageIterator, token);
 
                         nextMessageIterator += bytesRead;
@@ -633,6 +645,9 @@ namespace pribeRo
                         ParseByteArrayAndTriggerEvent(ref buffer, ref nextMessageIterator);
                     }
                     while (bytesRead > 0);
+                    // Our own close cancels the token first, so only the peer's close gets here.
+                    token.ThrowIfCancellationRequested();
+                    throw new IOException("The connection was closed by the remote host.");
                 }
 
                 return;
@@ -677,7 +692,8 @@ namespace pribeRo
         /// </summary>
         public void ParseByteArrayAndTriggerEventOffline(ref byte[] buffer, ref int nextMessageIterator)
         {
-            if (nextMessageIterator > 1 && length == 0)
+            // The length sits at offsets 1-2, so three bytes must be buffered before it is read.
+            if (nextMessageIterator > 2 && length == 0)
             {
                 len = AsyncTcpClient.SubArray(buffer, 1, 2);
                 Array.Reverse(len);
@@ -731,11 +747,10 @@ namespace pribeRo
         public async Task RecieveOffline(CancellationToken token = default(CancellationToken))
         {
             token.Register(() => this.Close());
+            if (!IsConnected || IsReceiving)
+                return;
             try
             {
-                if (!IsConnected || IsReceiving)
-                    throw new InvalidOperationException();
-
                 IsReceiving = true;
 
                 byte[] buffer = new byte[this.bufferSize];
@@ -759,6 +774,8 @@ namespace pribeRo
                         ParseByteArrayAndTriggerEventOffline(ref buffer, ref nextMessageIterator);
                     }
                     while (bytesRead > 0);
+                    token.ThrowIfCancellationRequested();
+                    throw new IOException("The connection was closed by the remote host.");
                 }
 
                 return;

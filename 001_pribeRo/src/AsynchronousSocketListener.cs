@@ -283,6 +283,9 @@ namespace pribeRo
 			}
 			catch (Exception)
 			{
+				// A bind or listen that fails releases the socket it created.
+				listenerSocket?.Close();
+				listenerSocket = null;
 				return;
 			}
 		}
@@ -684,8 +687,9 @@ namespace pribeRo
 						{
 							Console.WriteLine("LISTENER CLOSE Shutdown:" + ex.Message);
 						}
-						listenerSocket.Close();
-						listenerSocket.Dispose();
+						// The socket is null when listening never started.
+						listenerSocket?.Close();
+						listenerSocket?.Dispose();
 						listenerSocket = null;
 						MessageQueue = null;
 						#endregion

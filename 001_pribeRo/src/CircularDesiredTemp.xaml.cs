@@ -197,7 +197,8 @@ namespace pribeRo
             base.OnBackButtonPressed();
             BackButtonPressed = false;
 
-            return false;
+            // The modal is already popped, so the platform must not go back a second time.
+            return true;
         }
 
 

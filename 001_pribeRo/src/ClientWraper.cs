@@ -925,8 +925,9 @@ namespace pribeRo
                     catch (Exception ex)
                     {
                     }
-                    client.OnDisconnected -= disconnected;
+                    client.OnDisconnected -= OnDisconect;
                     client.OnDataReceived -= OnReceive;
+                    client.OnDataReceived -= OfflineReceive;
             
                      client.Dispose();
                 }

@@ -350,6 +350,9 @@ namespace pribeRo
                         }
                         else
                         {
+                            // Set before sending, so the push is sent once and a fast reply's state
+                            // is not overwritten.
+                            currentState = (int)NETWORK_STATUS.WaitingForNetworkAction;
                             App.nAdapter.sendNewConfiguration(selectedDevice);
                         }
                         break;
@@ -364,7 +367,7 @@ namespace pribeRo
                             App.nAdapter = null;
                         }
                         CanPressAgain = true;
-                        DeviceListArray.IsEnabled = true;
+                        Xamarin.Forms.Device.BeginInvokeOnMainThread(() => DeviceListArray.IsEnabled = true);
                         SendNewConfiguration = false;
                         MakeLayoutNormalWithMessage("Konfiguracija nije spremljena u uređaj!");
                         currentState = (int)NETWORK_STATUS.WaitingForUserAction;
@@ -376,7 +379,7 @@ namespace pribeRo
                             App.nAdapter = null;
                         }
                         CanPressAgain = true;
-                        DeviceListArray.IsEnabled = true;
+                        Xamarin.Forms.Device.BeginInvokeOnMainThread(() => DeviceListArray.IsEnabled = true);
                         SendNewConfiguration = false;
                         MakeLayoutNormalWithMessage("Konfiguracija uspješno spremljena u uređaj!");
                         currentState = (int)NETWORK_STATUS.WaitingForUserAction;
@@ -390,7 +393,7 @@ namespace pribeRo
                             App.nAdapter = null;
                         }
                         CanPressAgain = true;
-                        DeviceListArray.IsEnabled = true;
+                        Xamarin.Forms.Device.BeginInvokeOnMainThread(() => DeviceListArray.IsEnabled = true);
                         SendNewConfiguration = false;
                         currentState = (int)NETWORK_STATUS.WaitingForUserAction;
                         break;
@@ -403,7 +406,7 @@ namespace pribeRo
                             App.nAdapter = null;
                         }
                         CanPressAgain = true;
-                        DeviceListArray.IsEnabled = true;
+                        Xamarin.Forms.Device.BeginInvokeOnMainThread(() => DeviceListArray.IsEnabled = true);
                         SendNewConfiguration = false;
                         currentState = (int)NETWORK_STATUS.WaitingForUserAction;
                         break;
@@ -584,6 +587,9 @@ namespace pribeRo
                             {
                                 DependencyService.Get<IToast>().ShortAlert("Ne mogu pohraniti uređaj!");
                             });
+                            // Leaves this state, so the deletes and the toast run once, and the
+                            // error state closes the adapter and gives the list back.
+                            currentState = (int)NETWORK_STATUS.ErrorOccuredWhileGettingWholeConfiguration;
                         }
                         else
                         {
@@ -618,7 +624,8 @@ namespace pribeRo
                             // by the sweep states. A freshly fetched device is reachable by
                             // definition.
                             device.DeviceAvailable = 2;
-                            devices.Add(device);
+                            // The bound list is changed on the UI thread.
+                            Xamarin.Forms.Device.BeginInvokeOnMainThread(() => devices.Add(device));
                             if (App.nAdapter != null)
                             {
                                 App.nAdapter.receivedNewMessage -= onReceive;

@@ -18,16 +18,20 @@ namespace pribeRo
 
             InitializeComponent();
 
+        }
+
+        protected override void OnAppearing()
+        {
             Appearing += InputOutputLogic_Appearing;
             btnSave.Clicked += BtnSave_Clicked;
             btnCancel.Clicked += BtnCancel_Clicked;
-
+            base.OnAppearing();
         }
 
         protected override void OnDisappearing()
         {
-            // These handlers are attached in the constructor and detached here, so the page will
-            // not respond to Save, Cancel or Appearing after it has disappeared once.
+            // These handlers are attached in OnAppearing and detached here, so the page responds
+            // to Save, Cancel and Appearing each time it is shown, with each handler once.
             Appearing -= InputOutputLogic_Appearing;
             btnSave.Clicked -= BtnSave_Clicked;
             btnCancel.Clicked -= BtnCancel_Clicked;
@@ -77,8 +81,15 @@ namespace pribeRo
                         Single timerValue = 0;
                         // The entry is in seconds and Logic.Timeout is stored in units of 10 ms,
                         // so commas become points and the value is scaled by 100: "1,5" gives 150.
-                        // The (int) cast truncates, so 0.015 s gives 1.
-                        timerValue = Single.Parse(deviceTimeout.Text.Replace(",", "."), CultureInfo.InvariantCulture) * 100;
+                        // The (int) cast truncates, so 0.015 s gives 1. A value that is not a
+                        // number is refused with a toast and Save is given back.
+                        if (!Single.TryParse(deviceTimeout.Text.Replace(",", "."), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out timerValue))
+                        {
+                            DependencyService.Get<IToast>().ShortAlert("Krivi format u polju trajanje impulsa!");
+                            btnSave.IsEnabled = true;
+                            return;
+                        }
+                        timerValue *= 100;
                         ((Logic)BindingContext).Timeout = (int)timerValue; //save time in 10 ms unit , example 1 second=1*100
                     }
                     else
@@ -97,9 +108,10 @@ namespace pribeRo
             {
                 Single tValue = 0;
                 // This converts back from 10 ms units to seconds for display, so 250 shows as
-                // "2.50". It is formatted with the invariant culture to match the parsing in save.
+                // "2.50". It is formatted with the invariant culture and no group separator to
+                // match the parsing in save, so 1500 s shows as "1500.00".
                 tValue = (float)((Logic)BindingContext).Timeout / 100;
-                deviceTimeout.Text = tValue.ToString("n2", CultureInfo.InvariantCulture);
+                deviceTimeout.Text = tValue.ToString("F2", CultureInfo.InvariantCulture);
             }
         }
 

@@ -500,7 +500,8 @@ namespace pribeRo
 					case APPLICATION_STATE.LoginFailed:
 						writeToUI("Pogrešan PIN!");
 						currentAppState = APPLICATION_STATE.WaitingForAction;
-						Navigation.PopAsync();
+						// Navigation runs on the UI thread.
+						Xamarin.Forms.Device.BeginInvokeOnMainThread(() => Navigation.PopAsync());
 						break;
 					case APPLICATION_STATE.Disconnect:
 						if (App.nAdapter != null)
@@ -716,10 +717,11 @@ namespace pribeRo
 						currentAppState = APPLICATION_STATE.SendDb;
 						break;
 					case APPLICATION_STATE.SendIoConfigurationFailed:
-						// CanPressAgain stays false and the state is left as it is, so this case
-						// repeats its toast every 50 ms until another state is set.
-						CanPressAgain = false;
+						// The toast is shown once and the page takes taps again, so the user can
+						// try again.
+						CanPressAgain = true;
 						writeToUI("Konfiguracija nije uspješno spremljena, molimo pokušajte ponovno!");
+						currentAppState = APPLICATION_STATE.WaitingForAction;
 						break;
 					case APPLICATION_STATE.SendDb:
 						currentAppState = APPLICATION_STATE.WaitingForResponse;

@@ -15,9 +15,14 @@ namespace pribeRo
         {
             InitializeComponent ();
             Appearing += LoggerLogic_Appearing;
+        }
+
+        protected override void OnAppearing()
+        {
             selectedTemp.SelectedIndexChanged += SelectedTemp_SelectedIndexChanged;
             btnSave.Clicked += BtnSave_Clicked;
             btnCancel.Clicked += BtnCancel_Clicked;
+            base.OnAppearing();
         }
 
         /// <summary>
@@ -40,8 +45,8 @@ namespace pribeRo
         }
 
         /// <summary>
-        /// Handlers are detached here but attached only in the constructor, so once the page
-        /// disappears the buttons and picker stay dead even if it is shown again.
+        /// Handlers are detached here and attached again in OnAppearing, so the buttons and picker
+        /// work each time the page is shown.
         /// </summary>
         protected override void OnDisappearing()
         {

@@ -377,7 +377,7 @@ namespace pribeRo
             set
             {
                 _controlOutput = value;
-                OnPropertyChanged("_controlOutput");
+                OnPropertyChanged("ControlOutput");
             }
         }
 
@@ -932,7 +932,7 @@ namespace pribeRo
             set
             {
                 _controlOutput2 = value;
-                OnPropertyChanged("_controlOutput2");
+                OnPropertyChanged("ControlOutput2");
             }
         }
         public int ControlOutput3
@@ -941,7 +941,7 @@ namespace pribeRo
             set
             {
                 _controlOutput3 = value;
-                OnPropertyChanged("_controlOutput3");
+                OnPropertyChanged("ControlOutput3");
             }
         }
         public int ControlOutput4
@@ -950,7 +950,7 @@ namespace pribeRo
             set
             {
                 _controlOutput4 = value;
-                OnPropertyChanged("_controlOutput4");
+                OnPropertyChanged("ControlOutput4");
             }
         }
         public int ControlOutput5
@@ -959,7 +959,7 @@ namespace pribeRo
             set
             {
                 _controlOutput5 = value;
-                OnPropertyChanged("_controlOutput5");
+                OnPropertyChanged("ControlOutput5");
             }
         }
         public int ControlOutput6
@@ -968,7 +968,7 @@ namespace pribeRo
             set
             {
                 _controlOutput6 = value;
-                OnPropertyChanged("_controlOutput6");
+                OnPropertyChanged("ControlOutput6");
             }
         }
 
@@ -978,7 +978,7 @@ namespace pribeRo
             set
             {
                 _controlOutput7 = value;
-                OnPropertyChanged("_controlOutput7");
+                OnPropertyChanged("ControlOutput7");
             }
         }
         public int ControlOutput8
@@ -987,7 +987,7 @@ namespace pribeRo
             set
             {
                 _controlOutput8 = value;
-                OnPropertyChanged("_controlOutput8");
+                OnPropertyChanged("ControlOutput8");
             }
         }
         public int Active
@@ -1078,6 +1078,8 @@ namespace pribeRo
             {
                 _minScale = value;
                 OnPropertyChanged("MinScale");
+                // HalfMaxScale depends on the minimum too, so its binding is refreshed here.
+                OnPropertyChanged("HalfMaxScale");
             }
         }
         public double MaxScale
@@ -1114,9 +1116,9 @@ namespace pribeRo
                 }
                 else
                 {
-                    // Works from the stored fields and not from MinScale and MaxScale, so an unset
-                    // minimum counts as 0: min 16, max 28 gives 22, but min 0, max 30 gives 15.
-                    return (_maxScale + _minScale) / 2;
+                    // Uses the shown minimum, so an unset one counts as 15: min 16, max 28 gives
+                    // 22, and min 0 (shown as 15), max 30 gives 22.5.
+                    return (_maxScale + MinScale) / 2;
                 }
             }
         }
@@ -1157,9 +1159,9 @@ namespace pribeRo
             set
             {
                 _currentTempValue = value;
-                // Only "CurrentTempValue" is raised, so bindings on CurrentTempValueString are not
-                // refreshed when the value changes.
+                // CurrentTempValueString reads the same value, so its bindings are refreshed too.
                 OnPropertyChanged("CurrentTempValue");
+                OnPropertyChanged("CurrentTempValueString");
             }
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
@@ -247,7 +248,8 @@ namespace pribeRo
             {
 
                 response = new Reponse();
-                // Request holds only the tag; the password goes into the message body alone.
+                // Request holds only the tag; the password goes into the message body alone,
+                // escaped so that markup characters in it stay text.
                 response.Request = "<LOGIN></LOGIN>";
                 response.message = null;
                 response.status = 0;
@@ -257,7 +259,7 @@ namespace pribeRo
                     {
                         response = response,
                         priority = 3,
-                        messageToSend = "<LOGIN>" + password + "</LOGIN>",
+                        messageToSend = "<LOGIN>" + SecurityElement.Escape(password) + "</LOGIN>",
                         isResponse = false
                     });
                 }
@@ -267,7 +269,7 @@ namespace pribeRo
                     {
                         response = response,
                         priority = 3,
-                        messageToSend = "<LOGIN>" + password + "</LOGIN>",
+                        messageToSend = "<LOGIN>" + SecurityElement.Escape(password) + "</LOGIN>",
                         isResponse = false
                     });
                 }

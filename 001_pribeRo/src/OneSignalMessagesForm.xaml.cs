@@ -26,8 +26,6 @@ namespace pribeRo
 
             Title = "Poruke alarma";
             obsTags = new ObservableCollection<OneSignalMessages>();
-            btnClose.Clicked += btnClose_Clicked;
-            btnClearMessages.Clicked += btnClearMessages_Clicked;
         }
 
         async void btnClose_Clicked(object sender, EventArgs e)
@@ -63,6 +61,11 @@ namespace pribeRo
 
         protected override void OnAppearing()
         {
+            // Detached in OnDisappearing, so attached again each time the page is shown.
+            btnClose.Clicked += btnClose_Clicked;
+            btnClearMessages.Clicked += btnClearMessages_Clicked;
+            // GetMessagesFromDataBase appends, so the shown list is emptied before it reloads.
+            obsTags.Clear();
             GetMessagesFromDataBase();
             OneSignalListArray.ItemsSource = obsTags;
             operationOnMessages = false;

@@ -3,6 +3,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
@@ -136,9 +137,9 @@ namespace pribeRo
                         return;
                     oneSignalModalOpen = true;
                 }
-                // The check blocks the UI thread for up to 10 seconds; the lock has already been
+                // The check takes up to 10 seconds off the UI thread; the lock has already been
                 // taken, so repeated taps meanwhile are ignored.
-                if (CheckInternetConnection())
+                if (await Task.Run(() => CheckInternetConnection()))
                 {
                     NavigationPage navigationPage = new NavigationPage(new OneSignalTags())
                     {

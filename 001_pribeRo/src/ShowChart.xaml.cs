@@ -55,7 +55,8 @@ namespace pribeRo
 
         /// <summary>
         /// Cancels once, then rechecks every 200 ms and pops the page only after the loader has
-        /// cleared IsLoadingDataInProgress.
+        /// cleared IsLoadingDataInProgress. The wait does not hold the UI thread, which the day
+        /// load needs to finish.
         /// </summary>
         private async void BtnCancel_Clicked(object sender, EventArgs e)
         {
@@ -66,7 +67,7 @@ namespace pribeRo
                     if (!IsLoadingDataInProgress) break;
                     if (!token.IsCancellationRequested) token.Cancel();
                 }
-                Thread.Sleep(200);
+                await Task.Delay(200);
             }
             await Navigation.PopModalAsync();
         }
@@ -185,11 +186,13 @@ namespace pribeRo
 
         private async void GetDataAndShow(DateTime dateTimeFrom, DateTime dateTimeUntil)
         {
+            CancellationTokenRegistration registration = default;
             try
             {
                 // The callback sets the event when the token is cancelled, so a WaitOne below
-                // returns even if the posted progress animation never signals it.
-                token.Token.Register(()=> { ShowChart.SetProgressBar.Set(); }); // da bi se izbeglo DeadLock pri koriscenju Cancel() metode
+                // returns even if the posted progress animation never signals it. It is removed
+                // when this load ends.
+                registration = token.Token.Register(()=> { ShowChart.SetProgressBar.Set(); }); // da bi se izbeglo DeadLock pri koriscenju Cancel() metode
 
                 // Whole days between the ends, e.g. 7 for a week, giving a step of 1/7 ≈ 0.143 per
                 // request.
@@ -254,7 +257,7 @@ namespace pribeRo
             }
             catch(Exception)
             { return; }
-            finally { lock (_lockExit) IsLoadingDataInProgress = false; }
+            finally { lock (_lockExit) IsLoadingDataInProgress = false; registration.Dispose(); }
         }
 
         private async void BtnSave_Clicked(object sender, EventArgs e)

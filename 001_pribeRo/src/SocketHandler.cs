@@ -179,8 +179,13 @@ namespace pribeRo
                 if (client != null)
                 {
                     // Disconnect(false) runs before Shutdown, so Shutdown may throw on the
-                    // now-closed link. That is why its exception is ignored.
-                    client.Disconnect(false);
+                    // now-closed link. That is why its exception is ignored. Disconnect's is
+                    // ignored too, so a link the peer has dropped is still closed below.
+                    try
+                    {
+                        client.Disconnect(false);
+                    }
+                    catch (Exception) { }
                     try
                     {
                         client.Shutdown(SocketShutdown.Both);
@@ -390,14 +395,14 @@ namespace pribeRo
         /// <returns>Should be awaited until completly received.</returns>
         public async Task Recieve(CancellationToken token = default)
         {
+            // Only one receive loop may run per handler. A second call, or a call on a closed
+            // link, returns and leaves the running loop's flag as it is.
+            if (!IsConnected || IsReceiving) return;
             // Cancelling closes the socket, which makes a pending ReadAsync throw and so ends the
             // loop.
-            token.Register(() => { Close(); });
+            var registration = token.Register(() => { Close(); });
             try
             {
-                // Only one receive loop may run per handler. A second call, or a call on a closed
-                // link, throws and is swallowed by the catch below.
-                if (!IsConnected || IsReceiving) throw new InvalidOperationException();
                 IsReceiving = true;
                 var buffer = new byte[bufferSize];
 
@@ -410,7 +415,7 @@ namespace pribeRo
                     bytesRead = 0;
                     nextMessageIterator = 0;
                     // Reads append after any partial frame. A zero-byte read means the peer
-                    // closed, which ends the inner loop.
+                    // closed, which ends the inner loop and is reported as a disconnect.
                     do
                     {
                         // nextMessageIterator here is the local-capture ref field, shared with the
@@ -419,6 +424,9 @@ namespace pribeRo
                         nextMessageIterator += bytesRead;
                         ParseByteArrayAndTriggerEvent(ref buffer, ref nextMessageIterator);
                     } while (bytesRead > 0);
+                    // Our own close cancels the token first, so only the peer's close gets here.
+                    token.ThrowIfCancellationRequested();
+                    throw new IOException("The connection was closed by the remote host.");
                 }
             }
             catch (OperationCanceledException) { return; }
@@ -434,7 +442,7 @@ namespace pribeRo
                 Console.WriteLine($"GREŠKA NA PRIMITKU:{e.Message}");
                 Console.WriteLine($"UNUTARNJA GREŠKA:{e.InnerException?.Message}");
             }
-            finally { IsReceiving = false; }
+            finally { IsReceiving = false; registration.Dispose(); }
         }
 
         public static byte[] SubArray(byte[] data, int index, int length)

@@ -27,9 +27,17 @@ namespace pribeRo
         public TempAlarmLogic()
         {
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// Defining events each time the page is shown
+        /// </summary>
+        protected override void OnAppearing()
+        {
             Appearing += TempAlarmLogic_Appearing;
             btnSave.Clicked += BtnSave_Clicked;
             btnCancel.Clicked += BtnCancel_Clicked;
+            base.OnAppearing();
         }
 
         /// <summary>
@@ -37,8 +45,8 @@ namespace pribeRo
         /// </summary>
         protected override void OnDisappearing()
         {
-            // OnDisappearing also runs when another page covers this one, so after returning,
-            // Save, Cancel and Appearing no longer respond.
+            // OnDisappearing also runs when another page covers this one; OnAppearing attaches
+            // the handlers again when it returns.
             Appearing -= TempAlarmLogic_Appearing;
             btnSave.Clicked -= BtnSave_Clicked;
             btnCancel.Clicked -= BtnCancel_Clicked;

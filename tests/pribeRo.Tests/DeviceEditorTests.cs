@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Syncfusion.SfChart.XForms;
 using Syncfusion.SfGauge.XForms;
 using Xamarin.Forms;
@@ -56,11 +57,26 @@ namespace pribeRo.Tests
             OpenKuca();
             EditTile("Ulazna vrata", "Alarm vrata");
             Expect("entry deviceTimeout: 1.00");
+            // a duration that is not a number is refused and the page stays
+            Do("type deviceTimeout 2,5s", "tap Spremi");
+            Expect("toast: Krivi format u polju trajanje impulsa!");
             Do("type deviceTimeout 2,5", "type deviceMessage Vrata otvorena", "pick deviceReporting SMS", "tap Spremi");
             Expect("toast: Konfiguracija uspješno spremljena!");
             ExpectLogicThenBaza(0);
             var l = LogicOnDevice(1);
             Assert.Equal(("250", "Vrata otvorena", "1", "1"), (l["DT"], l["TXT"], l["REP"], l["IID"]));
+            // a duration of 1000 s or more is shown as it is saved, and saved again unchanged
+            Do("tap Ulazna vrata");
+            Expect("sheet: Izaberite akciju:");
+            Do("answer Alarm vrata", "type deviceTimeout 1500", "tap Spremi");
+            Expect("toast: Konfiguracija uspješno spremljena!");
+            Do("tap Ulazna vrata");
+            Expect("sheet: Izaberite akciju:");
+            Do("answer Alarm vrata");
+            Expect("entry deviceTimeout: 1500.00");
+            Do("tap Spremi");
+            Expect("toast: Konfiguracija uspješno spremljena!");
+            Assert.Equal("150000", LogicOnDevice(1)["DT"]);
         }
 
         [Fact]
@@ -194,6 +210,10 @@ namespace pribeRo.Tests
                 WaitUntil(() => Points() == Readings(from), button + ": " + Readings(from) + " points", 30);
             }
             Assert.True(Readings(DateTime.Now.AddDays(-7)) > Readings(DateTime.Today));
+            // closing while a day loads waits for the load without holding the screen, then closes
+            Do("tap Dan");
+            Assert.True(Task.Run(() => Do("tap btnCancel")).Wait(TimeSpan.FromSeconds(20)), "the close held the screen");
+            Expect("== Kuca ==");
         }
 
         [Fact]
@@ -207,6 +227,22 @@ namespace pribeRo.Tests
             int login = IndexOf("L1234", before);
             Assert.True(login >= before, "no login after the resume");
             WaitUntil(() => IndexOf("T", IndexOf("?", login) + 1) > login, "refresh and polling after the reconnect", 30);
+        }
+
+        [Fact]
+        public void PulseOutputDuration_DeviceDoesNotAnswer_OneToastAndTheTilesTakeTapsAgain()
+        {
+            OpenKuca();
+            EditTile("Garaza", "Promjena parametra");
+            Do("type timeout 35", "tap Spremi");
+            Expect("alert: Konfiguracija! | Želite li poslati novu konfiguraciju u uređaj?");
+            Controller.Command("down 123");
+            Do("answer Da");
+            Expect("toast: Konfiguracija nije uspješno spremljena, molimo pokušajte ponovno!", 60);
+            Thread.Sleep(1000);
+            Assert.Single(Phone.Lines, l => l == "toast: Konfiguracija nije uspješno spremljena, molimo pokušajte ponovno!");
+            Do("tap Garaza");
+            Expect("sheet: Izaberite akciju:");
         }
 
         [Fact]

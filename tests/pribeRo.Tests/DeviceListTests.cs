@@ -139,6 +139,8 @@ namespace pribeRo.Tests
         public void J10_EditDevice_NameAndPinStoredInDevice()
         {
             ListWith123();
+            // a device that takes its time to answer still gets the configuration once
+            Controller.RequestReceived += (serial, payload) => { if (payload.StartsWith("<SETTINGS>")) Thread.Sleep(400); };
             Retry("menu Kuca Uredi", "== Uređaj ==");
             Do("type deviceName Garaza kuca", "tap Spremi");
             Expect("Uređaj je uspješno modificiran!");
@@ -154,6 +156,16 @@ namespace pribeRo.Tests
             Expect("Konfiguracija uspješno spremljena u uređaj!");
             Assert.Equal("<LOGIN>5555</LOGIN>", Received(123).Last());
             Assert.Equal("5555", Controller.Device(123).Pin);
+
+            // a PIN with a markup character reaches the device as it was typed
+            Retry("menu Garaza kuca Uredi", "== Uređaj ==");
+            Do("tap Promjena PIN-a", "type serverUrl 55<5", "tap ACCEPT", "tap Spremi");
+            Expect("alert: Konfiguracija!");
+            Do("answer Da");
+            Expect("Konfiguracija uspješno spremljena u uređaj!");
+            Assert.Equal("55<5", Controller.Device(123).Pin);
+            // the slow device got the configuration once (the PIN changes send only the PIN)
+            Assert.Single(Received(123), r => r.StartsWith("<SETTINGS>"));
         }
 
         [Fact]

@@ -206,6 +206,15 @@ namespace pribeRo.Tests
         }
 
         [Fact]
+        public void J38_ServerClosesTheLink_AlertAtOnce()
+        {
+            OpenKuca();
+            WaitForRequest("T");
+            Controller.Stop();
+            Expect("alert: Greška | Izgubljena veza sa uređajem [OK]", 8);
+        }
+
+        [Fact]
         public void J40_TileRenderers_RegisteredAndRunForEveryTile()
         {
             OpenKuca();
