@@ -537,7 +537,6 @@ namespace pribeRo
                 RecieveOffline(token);
         }
 
-        byte[] byteData;
         private int totalBytesRead;
         private int bytesRead;
         private int nextMessageIterator;
