@@ -12,8 +12,7 @@ namespace pribeRo.Droid
         {
             // Passes the base cell view through unchanged, so cells look as with the default
             // renderer.
-            var view = base.GetCellCore(item, convertView, parent, context);
-            return view;
+            return base.GetCellCore(item, convertView, parent, context);
         }
     }
 }

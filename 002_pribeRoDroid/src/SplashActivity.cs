@@ -26,8 +26,7 @@ namespace pribeRo.Droid
             // first resume starts the delayed launch of the main screen.
             if (startupQueued) return;
             startupQueued = true;
-            Task startActivityTask = new Task(() => { SimulateStartup(); });
-            startActivityTask.Start();
+            new Task(() => { SimulateStartup(); }).Start();
         }
         async void SimulateStartup()
         {

@@ -73,11 +73,10 @@ namespace pribeRo.Droid
         {
             base.OnElementChanged(e);
 
-            var newElement = e.NewElement;
             // The cached reference follows the new element, and is dropped when the element is
             // detached so the handlers stop touching it. It stays null for a plain StackLayout,
             // and every handler checks for null before using it.
-            element = newElement as StackLayoutLongPress;
+            element = e.NewElement as StackLayoutLongPress;
 
 
             if (e.OldElement == null)
@@ -134,12 +133,7 @@ namespace pribeRo.Droid
 
         public override bool OnInterceptTouchEvent(MotionEvent ev)
         {
-
-            bool value = base.OnInterceptTouchEvent(ev);
-
-            
-
-            return value;
+            return base.OnInterceptTouchEvent(ev);
         }
 
         void StackLayoutCustomRenderer_LongClick(object sender, View.LongClickEventArgs e)
