@@ -50,7 +50,7 @@ namespace pribeRo.Droid
            StringComparison.CurrentCultureIgnoreCase))
                 {
 
-                    var label = (Label)Element;
+                    var label = Element;
                     if (Element != null)
                     {
 
@@ -86,7 +86,7 @@ namespace pribeRo.Droid
                 // width and height, against the parent size measured with that width.
                 if(widthIsCalc && heightIsCalc)
                 {
-                    var label = (Label)Element;
+                    var label = Element;
 
                     var newParentSize = (label.Parent as StackLayout).Measure(double.PositiveInfinity,
                                                                                         double.PositiveInfinity);
