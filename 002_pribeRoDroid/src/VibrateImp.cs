@@ -18,9 +18,8 @@ namespace pribeRo.Droid
                 // Runs on a worker task so the caller is not held up while the vibrator service is
                 // fetched and started.
                 Vibrator vibrator = (Vibrator)Application.Context.GetSystemService(Context.VibratorService);
-                // A single 50 ms pulse; -1 selects the device's default amplitude.
-                VibrationEffect v = VibrationEffect.CreateOneShot(50, -1);
-                vibrator.Vibrate(v);
+                // A single 50 ms pulse at the device's default amplitude.
+                vibrator.Vibrate(VibrationEffect.CreateOneShot(50, VibrationEffect.DefaultAmplitude));
             });
         }
 
