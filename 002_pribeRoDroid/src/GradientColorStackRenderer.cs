@@ -45,11 +45,11 @@ namespace pribeRo.Droid
 
             try
             {
-                // If the element is not a GradientColorStack, page is null, the exception is
-                // swallowed and the colours keep their defaults.
-                var page = e.NewElement as GradientColorStack;
-                StartColor = page.StartColor;
-                EndColor = page.EndColor;
+                // If the element is not a GradientColorStack, gradientStack is null, the exception
+                // is swallowed and the colours keep their defaults.
+                var gradientStack = e.NewElement as GradientColorStack;
+                StartColor = gradientStack.StartColor;
+                EndColor = gradientStack.EndColor;
             }
             catch (Exception)
             {
