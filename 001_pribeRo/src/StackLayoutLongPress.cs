@@ -18,7 +18,7 @@ namespace pribeRo
         /// <summary>
         /// This change callback is empty, so setting IdToSend has no side effect.
         /// </summary>
-        private static void OnItemsSourcePropertyChanged(BindableObject bindable, object oldValue, object newValue)
+        private static void OnIdToSendPropertyChanged(BindableObject bindable, object oldValue, object newValue)
         {
         }
 
@@ -33,6 +33,6 @@ namespace pribeRo
         /// </summary>
         public static readonly BindableProperty IdToSendProperty =
                                             BindableProperty.Create(nameof(IdToSend), typeof(int), typeof(StackLayoutLongPress), 0, BindingMode.OneWay,
-                                                propertyChanged: OnItemsSourcePropertyChanged);
+                                                propertyChanged: OnIdToSendPropertyChanged);
     }
 }
