@@ -396,8 +396,8 @@ namespace pribeRo
             byte[] length = BitConverter.GetBytes((UInt16)(data.Length + 5));
             // BitConverter follows the platform byte order. On little-endian hosts index 1 is the
             // high byte, so this swap writes the length big-endian.
-            dataToSend[0] = (byte)length[1];
-            dataToSend[1] = (byte)length[0];
+            dataToSend[0] = length[1];
+            dataToSend[1] = length[0];
             // Needs at least 4 bytes in _serialNumberByte, which means the serial must hold at
             // least 8 hex characters. Otherwise this throws IndexOutOfRangeException.
             for (int i = 0; i < 4; i++)
@@ -423,8 +423,8 @@ namespace pribeRo
         {
             byte[] dataToSend = new byte[data.Length + 7];
             byte[] length = BitConverter.GetBytes((UInt16)(data.Length + 5));
-            dataToSend[0] = (byte)length[1];
-            dataToSend[1] = (byte)length[0];
+            dataToSend[0] = length[1];
+            dataToSend[1] = length[0];
             for (int i = 0; i < 4; i++)
                 dataToSend[2 + i] = _serialNumberByte[i];
             dataToSend[6] = (byte)'S';

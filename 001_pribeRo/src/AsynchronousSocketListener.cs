@@ -876,8 +876,8 @@ namespace pribeRo
 			byteToSend = new byte[data.Length + 7];
 
 			length = BitConverter.GetBytes((ushort)(data.Length + 5));
-			byteToSend[0] = (byte)length[1];
-			byteToSend[1] = (byte)length[0];
+			byteToSend[0] = length[1];
+			byteToSend[1] = length[0];
 
 			for (int i = 0; i < 4; i++)
 			{

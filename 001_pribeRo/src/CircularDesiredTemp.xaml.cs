@@ -126,13 +126,13 @@ namespace pribeRo
             // Steps by 1 and never leaves [MinScale, MaxScale]. With MinScale 5, TSet 6 goes to 5,
             // but 5.5 stays because 5.5 < 6.
             if (logic.TSet >= logic.MinScale + 1)
-                logic.TSet = (float)(logic.TSet - 1);
+                logic.TSet = logic.TSet - 1;
         }
 
         void BtnPlus_Clicked(object sender, EventArgs e)
         {
             if (logic.TSet <= logic.MaxScale - 1)
-                logic.TSet = (float)(logic.TSet + 1);
+                logic.TSet = logic.TSet + 1;
         }
 
         void BtnCancel_Clicked(object sender, EventArgs e)
