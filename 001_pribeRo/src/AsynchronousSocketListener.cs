@@ -545,7 +545,7 @@ namespace pribeRo
 								sendingResponse.Request = MessageQueue[0].response.Request;
 							}
 						}
-						sendingResponse.status = 2;
+						sendingResponse.status = (int)TerminalAdapter.STATUS.End;
 						sendingResponse.message = actualData;
 						timmer.tmrComm.Stop();
 						if (timmer.Timedout)
@@ -573,7 +573,7 @@ namespace pribeRo
 								sendingResponse.Request = MessageQueue[0].response.Request;
 							}
 						}
-						sendingResponse.status = 3;
+						sendingResponse.status = (int)TerminalAdapter.STATUS.Success;
 						sendingResponse.message = actualData;
 						timmer.tmrComm.Stop();
 						if (timmer.Timedout)
@@ -597,7 +597,7 @@ namespace pribeRo
 						sendResponseToKeepAllive();
 						newMessageResponse = new Reponse();
 						newMessageResponse.Request = "";
-						newMessageResponse.status = 3;
+						newMessageResponse.status = (int)TerminalAdapter.STATUS.Success;
 						newMessageResponse.message = actualData;
 						receivedNewMessage?.Invoke(newMessageResponse, EventArgs.Empty);
 					}

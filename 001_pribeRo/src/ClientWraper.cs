@@ -1068,7 +1068,7 @@ namespace pribeRo
                     {
                         // Status 2 is a one-byte reply and status 3 is a longer reply. Both
                         // complete and remove the head command.
-                        sendingReponse.status = 2;
+                        sendingReponse.status = (int)TerminalAdapter.STATUS.End;
                         sendingReponse.message = actualData;
                         timmer.tmrComm.Stop();
                         if (timmer.Timedout) return;
@@ -1088,7 +1088,7 @@ namespace pribeRo
                     
                     else if (array[6] == 0x41 && lenght > 6)
                     {
-                        sendingReponse.status = 3;
+                        sendingReponse.status = (int)TerminalAdapter.STATUS.Success;
                         sendingReponse.message = actualData;
                         timmer.tmrComm.Stop();
                         if (timmer.Timedout) return;
@@ -1108,7 +1108,7 @@ namespace pribeRo
 
                         newMessageReceiveReponse = new Reponse();
                         newMessageReceiveReponse.Request = "";
-                        newMessageReceiveReponse.status = 3;
+                        newMessageReceiveReponse.status = (int)TerminalAdapter.STATUS.Success;
                         newMessageReceiveReponse.message = actualData;
                         receivedNewMessage?.Invoke(newMessageReceiveReponse, EventArgs.Empty);
                     

@@ -1727,7 +1727,7 @@ namespace pribeRo
 
 				// Status 3 means the response carries an XML payload in message; every other
 				// status is an acknowledgement matched to the request object that was sent.
-				if (reponse.status != 3)
+				if (reponse.status != (int)TerminalAdapter.STATUS.Success)
 				{
 					if (reponse.Request != null)
 					{
@@ -1753,7 +1753,7 @@ namespace pribeRo
 										// SubType 19 shows image "2" when the value is 0 and image
 										// "1" for any other value, with an empty value leaving the
 										// image as it was.
-										if (reponse.status == 2)
+										if (reponse.status == (int)TerminalAdapter.STATUS.End)
 										{
 											switch (inputOutput.SubTypeId)
 											{
@@ -1804,7 +1804,7 @@ namespace pribeRo
 										// Status 1 is neither success nor failure here, so the
 										// state stays WaitingForResponse until a final status
 										// arrives.
-										if (reponse.status == 2)
+										if (reponse.status == (int)TerminalAdapter.STATUS.End)
 										{
 											currentAppState = APPLICATION_STATE.SendLogicSucceeded;
 										}
