@@ -994,7 +994,7 @@ namespace pribeRo
                                             var xmldocInputOutput = tempNode.OwnerDocument.ImportNode(inputNode, true);
                                             tempNode.AppendChild(xmldocInputOutput);
                                             xmlDocSettings.AppendChild(tempNode);
-                                            InputOutput inputOutput = ParseInputOutput(xmlDocSettings, newDEviceRowId, 2);
+                                            InputOutput inputOutput = ParseInputOutput(xmlDocSettings, newDEviceRowId, (int)InputOutput.TYPE.INPUT);
                                             if (inputOutput != null && App.Db.CreateInputOutput(inputOutput) <= 0)
                                             {
                                                 errorInDb = true;
@@ -1010,7 +1010,7 @@ namespace pribeRo
                                             var xmldocInputOutput = tempNode.OwnerDocument.ImportNode(outputNode, true);
                                             tempNode.AppendChild(xmldocInputOutput);
                                             xmlDocSettings.AppendChild(tempNode);
-                                            InputOutput inputOutput = ParseInputOutput(xmlDocSettings, newDEviceRowId, 1);
+                                            InputOutput inputOutput = ParseInputOutput(xmlDocSettings, newDEviceRowId, (int)InputOutput.TYPE.OUTPUT);
                                             if (inputOutput != null && App.Db.CreateInputOutput(inputOutput) <= 0)
                                             {
                                                 errorInDb = true;

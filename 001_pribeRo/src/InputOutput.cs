@@ -274,7 +274,7 @@ namespace pribeRo
         {
             get
             {
-                if (this.TypeId == 3)
+                if (this.TypeId == (int)TYPE.TEMP)
                     return LayoutOptions.Start;
                 return LayoutOptions.Center;
             }
@@ -288,7 +288,7 @@ namespace pribeRo
         {
             get
             {
-                if (this.TypeId == 3)
+                if (this.TypeId == (int)TYPE.TEMP)
                     return LayoutOptions.Start;
                 return LayoutOptions.Center;
             }
@@ -301,7 +301,7 @@ namespace pribeRo
         {
             get
             {
-                if (this.TypeId == 3)
+                if (this.TypeId == (int)TYPE.TEMP)
                     return true;
                 return false;
             }
@@ -347,13 +347,13 @@ namespace pribeRo
         {
             get
             {
-                if (this.ImageNumber == 33 || this.TypeId == 3)
+                if (this.ImageNumber == 33 || this.TypeId == (int)TYPE.TEMP)
                 {
-                    if (this.TypeId == 1)
+                    if (this.TypeId == (int)TYPE.OUTPUT)
                     {
                         return ImageSource.FromFile("controller.png");
                     }
-                    else if (this.TypeId == 3)
+                    else if (this.TypeId == (int)TYPE.TEMP)
                         return ImageSource.FromFile("temp.png");
                     else
                     {

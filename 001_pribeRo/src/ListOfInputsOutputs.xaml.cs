@@ -549,14 +549,14 @@ namespace pribeRo
 						// returns to idle.
 						currentAppState = APPLICATION_STATE.WaitingForAction;
 						Console.WriteLine("Šaljem za:" + selectedInputOutput.Name);
-						if (selectedInputOutput != null && selectedInputOutput.TypeId == 1 && App.nAdapter != null)
+						if (selectedInputOutput != null && selectedInputOutput.TypeId == (int)InputOutput.TYPE.OUTPUT && App.nAdapter != null)
 						{
 							// OnActivateLock links this output to another type-1 item. The switch
 							// is refused and the tap re-enabled unless that item shows image 2, or
 							// both this item and that item show image 1.
 							if(selectedInputOutput.OnActivateLock != -1)
 							{
-								var lockedInput = listOfInputOutputs.FirstOrDefault(x=>x.Signal == selectedInputOutput.OnActivateLock && x.TypeId == 1);
+								var lockedInput = listOfInputOutputs.FirstOrDefault(x=>x.Signal == selectedInputOutput.OnActivateLock && x.TypeId == (int)InputOutput.TYPE.OUTPUT);
 								if(int.Parse(lockedInput.CurrentStateImage) != 2 && !(int.Parse(selectedInputOutput.CurrentStateImage) == 1 && int.Parse(lockedInput.CurrentStateImage) == 1))
 								{
 									//zastita metu
@@ -577,7 +577,7 @@ namespace pribeRo
 							await App.nAdapter.SendNewOutputState(selectedInputOutput);
 							
 						}
-						else if (selectedInputOutput != null && selectedInputOutput.TypeId == 3 && App.nAdapter != null)
+						else if (selectedInputOutput != null && selectedInputOutput.TypeId == (int)InputOutput.TYPE.TEMP && App.nAdapter != null)
 						{
 							// A tap on a temperature tile (type 3) opens its type-3 logic, if one
 							// exists, by reading it from the device first. Only the first matching
@@ -601,11 +601,11 @@ namespace pribeRo
 					case APPLICATION_STATE.SendNewStateOfInputOutputLongPress:
 						currentAppState = APPLICATION_STATE.WaitingForAction;
 						Console.WriteLine("Šaljem za:" + selectedInputOutput.Name);
-						if (selectedInputOutput != null && selectedInputOutput.TypeId == 1 && App.nAdapter != null)
+						if (selectedInputOutput != null && selectedInputOutput.TypeId == (int)InputOutput.TYPE.OUTPUT && App.nAdapter != null)
 						{
 							if (selectedInputOutput.OnActivateLock != -1)
 							{
-								var lockedInput = listOfInputOutputs.FirstOrDefault(x => x.Signal == selectedInputOutput.OnActivateLock && x.TypeId == 1);
+								var lockedInput = listOfInputOutputs.FirstOrDefault(x => x.Signal == selectedInputOutput.OnActivateLock && x.TypeId == (int)InputOutput.TYPE.OUTPUT);
 								if (int.Parse(lockedInput.CurrentStateImage) != 2 && !(int.Parse(selectedInputOutput.CurrentStateImage) == 1 && int.Parse(lockedInput.CurrentStateImage) == 1))
 								{
 									//zastita metu
@@ -815,7 +815,7 @@ namespace pribeRo
 					// Type 2 inputs offer their type-1 logics. A single logic is selected
 					// directly; several are chosen by name, so two logics with the same name
 					// resolve to the first.
-					if (inputOutput.TypeId == 2)
+					if (inputOutput.TypeId == (int)InputOutput.TYPE.INPUT)
 					{
 						List<Logic> logicList = App.Db.GetLogicForDeviceOfTypeAndSignal(selectedDevice.RowId, 1, inputOutput.Signal).ToList();
 
@@ -924,7 +924,7 @@ namespace pribeRo
 						inputOutputsList.SelectedItem = null;
 
 					}
-					else if (inputOutput.TypeId == 1 && inputOutput.SubTypeId == 1)
+					else if (inputOutput.TypeId == (int)InputOutput.TYPE.OUTPUT && inputOutput.SubTypeId == 1)
 					{
 						ResetLogic resetLogic = new ResetLogic();
 						List<Logic> logicList = App.Db.GetLogicForDeviceOfTypeAndControlOutput(selectedDevice.RowId, 6, inputOutput.Signal).ToList();
@@ -1026,7 +1026,7 @@ namespace pribeRo
 						CanPressAgain = true;
 						inputOutputsList.SelectedItem = null;
 					}
-					else if (inputOutput.TypeId == 1 && inputOutput.SubTypeId == 2)
+					else if (inputOutput.TypeId == (int)InputOutput.TYPE.OUTPUT && inputOutput.SubTypeId == 2)
 					{
 						string action = await DisplayActionSheet("Izaberite akciju:", "Odustani", null, "Promjena parametra", "Promjena naziva");
 						if (action.Equals("Odustani"))
@@ -1058,7 +1058,7 @@ namespace pribeRo
 
 
 					}
-					else if (inputOutput.TypeId == 1 && inputOutput.SubTypeId == 19)
+					else if (inputOutput.TypeId == (int)InputOutput.TYPE.OUTPUT && inputOutput.SubTypeId == 19)
 					{
 						AskUserForTimeout askUserForTimeout = new AskUserForTimeout();
 						List<Logic> logicList= App.Db.GetLogicForDeviceOfTypeAndControlOutput(selectedDevice.RowId, 5, inputOutput.Signal).ToList();
@@ -1135,7 +1135,7 @@ namespace pribeRo
 						inputOutputsList.SelectedItem = null;
 
 					}
-					else if (inputOutput.TypeId == 3)
+					else if (inputOutput.TypeId == (int)InputOutput.TYPE.TEMP)
 					{
 						List<Logic> tempLogic = App.Db.GetLogicForDeviceOfTypeAndSignal(selectedDevice.RowId, 2, inputOutput.Signal).ToList();
 						List<Logic> loggerLogic = App.Db.GetLogicForDeviceOfTypeAndSignal(selectedDevice.RowId, 7, inputOutput.Signal).ToList();
@@ -1528,7 +1528,7 @@ namespace pribeRo
 
 			// Long press acts only on subtype-19 outputs; every other tile just re-enables
 			// tapping.
-			if (inputOutput!=null && inputOutput.TypeId == 1 && inputOutput.SubTypeId == 19)
+			if (inputOutput!=null && inputOutput.TypeId == (int)InputOutput.TYPE.OUTPUT && inputOutput.SubTypeId == 19)
 			{
 				selectedInputOutput = inputOutput;
 				currentAppState = APPLICATION_STATE.SendNewStateOfInputOutputLongPress;
@@ -1674,7 +1674,7 @@ namespace pribeRo
 							
 							// The list is rebuilt from the database each time, so the "Ne koristi"
 							// entry is added only once per opening.
-							loggerLogic[i].TempList = App.Db.GetInputOutputsForDevice(selectedDevice.RowId).ToList().Where(x => x.TypeId == 3).ToList();
+							loggerLogic[i].TempList = App.Db.GetInputOutputsForDevice(selectedDevice.RowId).ToList().Where(x => x.TypeId == (int)InputOutput.TYPE.TEMP).ToList();
 
 
 							loggerLogic[i].TempList.Insert(0,spremanjeUcestalost); //stavljamo opciju da se ne sprema fajl
@@ -1699,7 +1699,7 @@ namespace pribeRo
 				spremanjeUcestalost.Name = "Ne koristi";
 				spremanjeUcestalost.Description = "Ne koristi";
 
-				loggerLogic[0].TempList = App.Db.GetInputOutputsForDevice(selectedDevice.RowId).ToList().Where(x => x.TypeId == 3).ToList();
+				loggerLogic[0].TempList = App.Db.GetInputOutputsForDevice(selectedDevice.RowId).ToList().Where(x => x.TypeId == (int)InputOutput.TYPE.TEMP).ToList();
 
 
 				loggerLogic[0].TempList.Insert(0, spremanjeUcestalost); //stavljamo opciju da se ne sprema fajl
@@ -1902,11 +1902,11 @@ namespace pribeRo
 					{
 						if (getFromDB)
 						{
-							inputOutput = App.Db.GetInputOutputBySignalId(App.nAdapter.device.RowId,signalId, 1);
+							inputOutput = App.Db.GetInputOutputBySignalId(App.nAdapter.device.RowId,signalId, (int)InputOutput.TYPE.OUTPUT);
 						}
 						else
 						{
-							inputOutput = listOfInputOutputs.FirstOrDefault(x => x.Signal == signalId && x.TypeId == 1);
+							inputOutput = listOfInputOutputs.FirstOrDefault(x => x.Signal == signalId && x.TypeId == (int)InputOutput.TYPE.OUTPUT);
 						}
 						
 						if (inputOutput != null)
@@ -1929,7 +1929,7 @@ namespace pribeRo
 							if (logic != null && logic.Count > 0)
 							{
 								Logic l = logic[0];
-								InputOutput temperature = App.Db.GetInputOutputBySignalId(App.nAdapter.device.RowId, l.Signal, 3);
+								InputOutput temperature = App.Db.GetInputOutputBySignalId(App.nAdapter.device.RowId, l.Signal, (int)InputOutput.TYPE.TEMP);
 								if (temperature != null)
 								{
 									temperature = changePhotoTemp(temperature, temp1 != null ? temp1.InnerText : "0");
@@ -1950,7 +1950,7 @@ namespace pribeRo
 
 								if (logic != null)
 								{
-									InputOutput tempOutput = listOfInputOutputs.FirstOrDefault(x => x.TypeId == 3 && x.Signal == logic.Signal);
+									InputOutput tempOutput = listOfInputOutputs.FirstOrDefault(x => x.TypeId == (int)InputOutput.TYPE.TEMP && x.Signal == logic.Signal);
 
 									if (tryOnView)
 									{
@@ -1971,11 +1971,11 @@ namespace pribeRo
 					{
 						if (getFromDB)
 						{
-							inputOutput = App.Db.GetInputOutputBySignalId(App.nAdapter.device.RowId, signalId, 2);
+							inputOutput = App.Db.GetInputOutputBySignalId(App.nAdapter.device.RowId, signalId, (int)InputOutput.TYPE.INPUT);
 						}
 						else
 						{
-							inputOutput = listOfInputOutputs.FirstOrDefault(x => x.Signal == signalId && x.TypeId == 2);
+							inputOutput = listOfInputOutputs.FirstOrDefault(x => x.Signal == signalId && x.TypeId == (int)InputOutput.TYPE.INPUT);
 						}
 						
 						if (inputOutput != null)
@@ -2008,11 +2008,11 @@ namespace pribeRo
 
 									if (getFromDB)
 									{
-										inputOutput = App.Db.GetInputOutputBySignalId(App.nAdapter.device.RowId, signalId, 3);
+										inputOutput = App.Db.GetInputOutputBySignalId(App.nAdapter.device.RowId, signalId, (int)InputOutput.TYPE.TEMP);
 									}
 									else
 									{
-										inputOutput = listOfInputOutputs.FirstOrDefault(x => x.Signal == signalId && x.TypeId == 3);
+										inputOutput = listOfInputOutputs.FirstOrDefault(x => x.Signal == signalId && x.TypeId == (int)InputOutput.TYPE.TEMP);
 									}
 
 									if (inputOutput != null)
@@ -2039,11 +2039,11 @@ namespace pribeRo
 						{
 							if (getFromDB)
 							{
-								inputOutput = App.Db.GetInputOutputBySignalId(App.nAdapter.device.RowId, signalId, 3);
+								inputOutput = App.Db.GetInputOutputBySignalId(App.nAdapter.device.RowId, signalId, (int)InputOutput.TYPE.TEMP);
 							}
 							else
 							{
-								inputOutput = listOfInputOutputs.FirstOrDefault(x => x.Signal == signalId && x.TypeId == 3);
+								inputOutput = listOfInputOutputs.FirstOrDefault(x => x.Signal == signalId && x.TypeId == (int)InputOutput.TYPE.TEMP);
 							}
 
 							if (inputOutput != null)
@@ -2120,7 +2120,7 @@ namespace pribeRo
 				if (outputFromScreen != null)
 				{
 					outputFromScreen.CurrentStateValue = inputOutput.CurrentStateValue;
-					if (inputOutput.TypeId != 3)
+					if (inputOutput.TypeId != (int)InputOutput.TYPE.TEMP)
 					{
 						if (int.Parse(inputOutput.CurrentStateValue) == 1)
 						{

@@ -426,8 +426,8 @@ namespace pribeRo
         {
             // The database reads happen before the lock is taken. Only the XML building and
             // queueing are serialized.
-            List<InputOutput> digitalInpust = App.Db.GetInputOutputsForDevice(deviceRowId).ToList().Where(x => x.TypeId == 1).ToList();
-            List<InputOutput> inputs = App.Db.GetInputOutputsForDevice(deviceRowId).ToList().Where(x => x.TypeId == 2).ToList();
+            List<InputOutput> digitalInpust = App.Db.GetInputOutputsForDevice(deviceRowId).ToList().Where(x => x.TypeId == (int)InputOutput.TYPE.OUTPUT).ToList();
+            List<InputOutput> inputs = App.Db.GetInputOutputsForDevice(deviceRowId).ToList().Where(x => x.TypeId == (int)InputOutput.TYPE.INPUT).ToList();
             Device device = App.Db.GetDeviceByRowId(deviceRowId);
             lock (_lockResponseToSend)
             {
@@ -899,7 +899,7 @@ namespace pribeRo
         {
 
             // Only outputs (TypeId 1) are switched. Any other type queues nothing.
-            if (inputOutput.TypeId == 1 && inputOutput.SubTypeId != 19)
+            if (inputOutput.TypeId == (int)InputOutput.TYPE.OUTPUT && inputOutput.SubTypeId != 19)
             {
                 lock (_lockResponseToSend)
                 {
@@ -989,7 +989,7 @@ namespace pribeRo
                     }
                 }
             }
-            else if (inputOutput.TypeId == 1 && inputOutput.SubTypeId == 19)//SAMO TU JE ZA IMPLUS OUTPUT TIMER
+            else if (inputOutput.TypeId == (int)InputOutput.TYPE.OUTPUT && inputOutput.SubTypeId == 19)//SAMO TU JE ZA IMPLUS OUTPUT TIMER
             {
                 // Timer outputs (SubTypeId 19) are driven through the first type-5 logic that
                 // controls this output signal. If there is no such logic, nothing is queued and no
@@ -1826,11 +1826,11 @@ namespace pribeRo
                 XmlNode nodeSET = xmlDoc.CreateElement("SET");
                 xmlDoc.AppendChild(nodeSET);
                 XmlNode nodeIO = null;
-                if (inputOutput.TypeId == 1)
+                if (inputOutput.TypeId == (int)InputOutput.TYPE.OUTPUT)
                 {
                     nodeIO = xmlDoc.CreateElement("OUTPUT");
                 }
-                else if (inputOutput.TypeId == 2)
+                else if (inputOutput.TypeId == (int)InputOutput.TYPE.INPUT)
                 {
                     nodeIO = xmlDoc.CreateElement("INPUT");
                 }
@@ -1843,7 +1843,7 @@ namespace pribeRo
                 XmlNode nodeId = xmlDoc.CreateElement("ID");
                 nodeId.InnerText = inputOutput.Signal.ToString();
                 nodeIO.AppendChild(nodeId);
-                if (inputOutput.TypeId == 1)
+                if (inputOutput.TypeId == (int)InputOutput.TYPE.OUTPUT)
                 {
                     XmlNode nodeOID = xmlDoc.CreateElement("OID");
                     nodeOID.InnerText = inputOutput.IID.ToString();
@@ -1872,7 +1872,7 @@ namespace pribeRo
                 nodeIO.AppendChild(nodeAPP);
 
 
-                if (inputOutput.TypeId == 3)
+                if (inputOutput.TypeId == (int)InputOutput.TYPE.TEMP)
                 {
                     XmlNode nodeOFFSET = xmlDoc.CreateElement("OFFSET");
                     // A comma separator from the current culture is turned into a dot, so an
