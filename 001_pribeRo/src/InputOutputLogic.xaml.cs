@@ -119,7 +119,7 @@ namespace pribeRo
 		{
             base.OnSizeAllocated(width, height);
 
-            if (Xamarin.Forms.Device.RuntimePlatform == "iOS")
+            if (Xamarin.Forms.Device.RuntimePlatform == Xamarin.Forms.Device.iOS)
             {
                 // The content grid is inset by the iOS safe area so the title and buttons stay
                 // clear of the notch and the home indicator.

@@ -1318,7 +1318,7 @@ namespace pribeRo
 		{
 			base.OnSizeAllocated(width, height);
 
-			if (Xamarin.Forms.Device.RuntimePlatform == "iOS")
+			if (Xamarin.Forms.Device.RuntimePlatform == Xamarin.Forms.Device.iOS)
 			{
 				var safeInsets = Xamarin.Forms.PlatformConfiguration.iOSSpecific.Page.SafeAreaInsets(On<Xamarin.Forms.PlatformConfiguration.iOS>());
 				inputOutputsList.Margin = new Thickness(0, safeInsets.Top, 0, safeInsets.Bottom);

@@ -76,7 +76,7 @@ namespace pribeRo
         {
             base.OnSizeAllocated(width, height);
 
-            if (Xamarin.Forms.Device.RuntimePlatform == "iOS")
+            if (Xamarin.Forms.Device.RuntimePlatform == Xamarin.Forms.Device.iOS)
             {
                 // This runs on every size change, so the top and bottom margins follow the current
                 // safe-area insets, such as after a rotation.

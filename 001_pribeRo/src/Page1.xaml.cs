@@ -166,7 +166,7 @@ namespace pribeRo
 
             // Only iOS needs the safe-area margins so content avoids the notch and home indicator;
             // they are recomputed on every size change, e.g. after rotation.
-            if (Xamarin.Forms.Device.RuntimePlatform == "iOS")
+            if (Xamarin.Forms.Device.RuntimePlatform == Xamarin.Forms.Device.iOS)
             {
                 var safeInsets = this.On<iOS>().SafeAreaInsets();
                 ContentGrid.Margin = new Thickness(0, safeInsets.Top, 0, safeInsets.Bottom);

@@ -49,7 +49,7 @@ namespace pribeRo
             IsLoadingDataInProgress = false;
             token = new CancellationTokenSource();
            
-            if (Xamarin.Forms.Device.RuntimePlatform == "iOS")
+            if (Xamarin.Forms.Device.RuntimePlatform == Xamarin.Forms.Device.iOS)
                 DependencyService.Get<IChartInit>().Init();
         }
 
@@ -275,7 +275,7 @@ namespace pribeRo
 
             // On iOS the grid margin becomes the safe area insets, replacing the XAML margin of
             // 10,10,10,0 with no side margins.
-            if (Xamarin.Forms.Device.RuntimePlatform == "iOS")
+            if (Xamarin.Forms.Device.RuntimePlatform == Xamarin.Forms.Device.iOS)
             {
                 var insets = On<iOS>().SafeAreaInsets();
                 ContentGrid.Margin = new Thickness(0, insets.Top, 0, insets.Bottom);
