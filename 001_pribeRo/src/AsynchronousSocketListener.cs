@@ -721,9 +721,9 @@ namespace pribeRo
 						{
 							sendT.Interrupt();
 						}
-						catch (Exception e44)
+						catch (Exception ex)
 						{
-							Console.WriteLine("LISTENER CLOSE interupt:" + e44.Message);
+							Console.WriteLine("LISTENER CLOSE interupt:" + ex.Message);
 						}
 
 					}
@@ -738,9 +738,9 @@ namespace pribeRo
 				CloseListenerRunning = false;
 				#endregion
 			}
-			catch (Exception e44)
+			catch (Exception ex)
 			{
-				Console.WriteLine("LISTENER CLOSE:" + e44.Message);
+				Console.WriteLine("LISTENER CLOSE:" + ex.Message);
 				CloseListenerRunning = false;
 				return;
 			}
@@ -803,7 +803,7 @@ namespace pribeRo
 			try
 			{
 				string mess = "";
-				bool isResponse = true;
+				bool awaitResponse = true;
 				while (!StopSending)
 				{
 					sendingSleep.Reset();
@@ -813,7 +813,7 @@ namespace pribeRo
 						{
 							MessageQueue = MessageQueue.OrderByDescending(x => x.priority).ToList();
 							mess = MessageQueue[0].messageToSend;
-							isResponse = !MessageQueue[0].isResponse;
+							awaitResponse = !MessageQueue[0].isResponse;
 						}
 					}
 					token.ThrowIfCancellationRequested();
@@ -821,9 +821,9 @@ namespace pribeRo
 					{
 						lock (_lockSendMessageToClient)
 						{
-							sendMessageToClient(mess, !isResponse);
+							sendMessageToClient(mess, !awaitResponse);
 						}
-						if (isResponse)
+						if (awaitResponse)
 						{
 							sendingDone.Reset();
 							timmer.Start(timeoutPeriod);
