@@ -38,7 +38,7 @@ namespace pribeRo
         static ManualResetEvent sendingSleeping = new ManualResetEvent(initialState:false);
 
         static volatile object _lockDontRepeat = new object();
-        static volatile object _lockcloseListenerRunning = new object();
+        static volatile object _lockConnectClientRunning = new object();
 
         public EventHandler deviceFound;
         public EventHandler deviceNotFound;
@@ -167,11 +167,11 @@ namespace pribeRo
         {
             get
             {
-                lock (_lockcloseListenerRunning) { return connectClientRunning; }
+                lock (_lockConnectClientRunning) { return connectClientRunning; }
             }
             set
             {
-                lock (_lockcloseListenerRunning) { connectClientRunning = value; }
+                lock (_lockConnectClientRunning) { connectClientRunning = value; }
             }
         }
 
