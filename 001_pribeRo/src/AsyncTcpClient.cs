@@ -441,10 +441,10 @@ namespace pribeRo
         {
             try
             {
-                var foo = IPGlobalProperties.GetIPGlobalProperties()
+                var connection = IPGlobalProperties.GetIPGlobalProperties()
                   .GetActiveTcpConnections()
                   .SingleOrDefault(x => x.LocalEndPoint.Equals(tcpClient.Client.LocalEndPoint));
-                return foo != null ? foo.State : TcpState.Unknown;
+                return connection != null ? connection.State : TcpState.Unknown;
             }
             catch(Exception ex)
             {
