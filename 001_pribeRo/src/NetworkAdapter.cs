@@ -332,9 +332,9 @@ namespace pribeRo
                 XmlNode nodePrim_dns_e = xmlDoc.CreateElement("PRIM_DNS_E");
                 nodePrim_dns_e.InnerText = device.Prim_DNS == null ? "" : device.Prim_DNS;
                 nodeSettings.AppendChild(nodePrim_dns_e);
-                XmlNode nodeDev_dns_e = xmlDoc.CreateElement("SEC_DNS_E");
-                nodeDev_dns_e.InnerText = device.Sec_DNS == null ? "" : device.Sec_DNS;
-                nodeSettings.AppendChild(nodeDev_dns_e);
+                XmlNode nodeSec_dns_e = xmlDoc.CreateElement("SEC_DNS_E");
+                nodeSec_dns_e.InnerText = device.Sec_DNS == null ? "" : device.Sec_DNS;
+                nodeSettings.AppendChild(nodeSec_dns_e);
                 XmlNode nodeDevnm_E = xmlDoc.CreateElement("DEVNM_E");
                 nodeDevnm_E.InnerText = device.Devnm_E == null ? "" : device.Devnm_E;
                 nodeSettings.AppendChild(nodeDevnm_E);
@@ -353,9 +353,9 @@ namespace pribeRo
                 XmlNode nodePrim_dns_w = xmlDoc.CreateElement("PRIM_DNS_W");
                 nodePrim_dns_w.InnerText = device.Prim_DNS_W == null ? "" : device.Prim_DNS_W;
                 nodeSettings.AppendChild(nodePrim_dns_w);
-                XmlNode nodeDev_dns_w = xmlDoc.CreateElement("SEC_DNS_W");
-                nodeDev_dns_w.InnerText = device.Sec_DNS_W == null ? "" : device.Sec_DNS_W;
-                nodeSettings.AppendChild(nodeDev_dns_w);
+                XmlNode nodeSec_dns_w = xmlDoc.CreateElement("SEC_DNS_W");
+                nodeSec_dns_w.InnerText = device.Sec_DNS_W == null ? "" : device.Sec_DNS_W;
+                nodeSettings.AppendChild(nodeSec_dns_w);
                 XmlNode nodeDevnm_W = xmlDoc.CreateElement("DEVNM_W");
                 nodeDevnm_W.InnerText = device.Devnm_W == null ? "" : device.Devnm_W;
                 nodeSettings.AppendChild(nodeDevnm_W);
@@ -426,7 +426,7 @@ namespace pribeRo
         {
             // The database reads happen before the lock is taken. Only the XML building and
             // queueing are serialized.
-            List<InputOutput> digitalInpust = App.Db.GetInputOutputsForDevice(deviceRowId).ToList().Where(x => x.TypeId == (int)InputOutput.TYPE.OUTPUT).ToList();
+            List<InputOutput> outputs = App.Db.GetInputOutputsForDevice(deviceRowId).ToList().Where(x => x.TypeId == (int)InputOutput.TYPE.OUTPUT).ToList();
             List<InputOutput> inputs = App.Db.GetInputOutputsForDevice(deviceRowId).ToList().Where(x => x.TypeId == (int)InputOutput.TYPE.INPUT).ToList();
             Device device = App.Db.GetDeviceByRowId(deviceRowId);
             lock (_lockResponseToSend)
@@ -442,24 +442,24 @@ namespace pribeRo
                 XmlNode nodeOutputs = xmlDoc.CreateElement("OS");
                 nodebaza.AppendChild(nodeOutputs);
 
-                for (int i = 0; i < digitalInpust.Count; i++)
+                for (int i = 0; i < outputs.Count; i++)
                 {
 
                     XmlNode nodeOutput = xmlDoc.CreateElement("O");
                     nodeOutputs.AppendChild(nodeOutput);
                     XmlNode nodeD = xmlDoc.CreateElement("D");
-                    nodeD.InnerText = digitalInpust[i].Signal.ToString();
+                    nodeD.InnerText = outputs[i].Signal.ToString();
                     nodeOutput.AppendChild(nodeD);
                     // L is added only when OnActivateLock is set; -1 means none.
-                    if (digitalInpust[i].OnActivateLock != -1)
+                    if (outputs[i].OnActivateLock != -1)
                     {
                         XmlNode nodeL = xmlDoc.CreateElement("L");
-                        nodeL.InnerText = digitalInpust[i].OnActivateLock.ToString();
+                        nodeL.InnerText = outputs[i].OnActivateLock.ToString();
                         nodeOutput.AppendChild(nodeL);
                     }
 
                     XmlNode nodeIM = xmlDoc.CreateElement("IM");
-                    nodeIM.InnerText = digitalInpust[i].ImageNumber.ToString();
+                    nodeIM.InnerText = outputs[i].ImageNumber.ToString();
                     nodeOutput.AppendChild(nodeIM);
                 }
 
@@ -530,9 +530,9 @@ namespace pribeRo
                 xmlDoc.AppendChild(nodeGet);
                 XmlNode nodeInput = xmlDoc.CreateElement("INPUT");
                 nodeGet.AppendChild(nodeInput);
-                XmlNode nodeIO = xmlDoc.CreateElement("ID");
-                nodeIO.InnerText = id.ToString();
-                nodeInput.AppendChild(nodeIO);
+                XmlNode nodeId = xmlDoc.CreateElement("ID");
+                nodeId.InnerText = id.ToString();
+                nodeInput.AppendChild(nodeId);
 
                 response = new Reponse();
                 response.Request = "INPUT_GET";
@@ -638,9 +638,9 @@ namespace pribeRo
                 xmlDoc.AppendChild(nodeGet);
                 XmlNode nodeOutput = xmlDoc.CreateElement("OUTPUT");
                 nodeGet.AppendChild(nodeOutput);
-                XmlNode nodeIO = xmlDoc.CreateElement("ID");
-                nodeIO.InnerText = id.ToString();
-                nodeOutput.AppendChild(nodeIO);
+                XmlNode nodeId = xmlDoc.CreateElement("ID");
+                nodeId.InnerText = id.ToString();
+                nodeOutput.AppendChild(nodeId);
                 response = new Reponse();
                 response.status = 0;
                 response.message = null;
@@ -710,9 +710,9 @@ namespace pribeRo
                 xmlDoc.AppendChild(nodeGet);
                 XmlNode nodeTemp = xmlDoc.CreateElement("TEMP");
                 nodeGet.AppendChild(nodeTemp);
-                XmlNode nodeIO = xmlDoc.CreateElement("ID");
-                nodeIO.InnerText = id.ToString();
-                nodeTemp.AppendChild(nodeIO);
+                XmlNode nodeId = xmlDoc.CreateElement("ID");
+                nodeId.InnerText = id.ToString();
+                nodeTemp.AppendChild(nodeId);
 
                 response = new Reponse();
                 response.Request = "TEMP_GET";
@@ -1072,9 +1072,9 @@ namespace pribeRo
                 XmlNode nodeIx = xmlDoc.CreateElement("IX");
                 nodeIx.InnerText = logic.Index.ToString();
                 nodeLogic.AppendChild(nodeIx);
-                XmlNode nodeIId = xmlDoc.CreateElement("ID");
-                nodeIId.InnerText = logic.RowId.ToString();
-                nodeLogic.AppendChild(nodeIId);
+                XmlNode nodeId = xmlDoc.CreateElement("ID");
+                nodeId.InnerText = logic.RowId.ToString();
+                nodeLogic.AppendChild(nodeId);
                 XmlNode nodeNum = xmlDoc.CreateElement("NUM");
                 nodeNum.InnerText = MaxNumberOfLogic.ToString();
                 nodeLogic.AppendChild(nodeNum);
@@ -1452,9 +1452,9 @@ namespace pribeRo
                 XmlNode nodeIx = xmlDoc.CreateElement("IX");
                 nodeIx.InnerText = indexOfLogic.ToString();
                 nodeLogic.AppendChild(nodeIx);
-                XmlNode nodeIId = xmlDoc.CreateElement("ID");
-                nodeIId.InnerText = logic.RowId.ToString();
-                nodeLogic.AppendChild(nodeIId);
+                XmlNode nodeId = xmlDoc.CreateElement("ID");
+                nodeId.InnerText = logic.RowId.ToString();
+                nodeLogic.AppendChild(nodeId);
                 XmlNode nodeNum = xmlDoc.CreateElement("NUM");
                 // Only the last logic of a batch carries the total in NUM; every earlier one sends
                 // "0". With MaxNumberOfLogic 5, indexes 0 to 3 send NUM "0" and index 4 sends NUM
@@ -1851,9 +1851,9 @@ namespace pribeRo
                 }
                 else //input
                 {
-                    XmlNode nodeOID = xmlDoc.CreateElement("IID");
-                    nodeOID.InnerText = inputOutput.IID.ToString();
-                    nodeIO.AppendChild(nodeOID);
+                    XmlNode nodeIID = xmlDoc.CreateElement("IID");
+                    nodeIID.InnerText = inputOutput.IID.ToString();
+                    nodeIO.AppendChild(nodeIID);
                 }
                 XmlNode nodeADDR = xmlDoc.CreateElement("ADDR");
                 nodeADDR.InnerText = inputOutput.RsAddress;
