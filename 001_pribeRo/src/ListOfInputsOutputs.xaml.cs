@@ -473,14 +473,14 @@ namespace pribeRo
 						// Settings row 1 supplies the default server URL and ports. A
 						// device-specific URL takes priority, and offline mode uses the device's
 						// Wi-Fi address with the local-network port.
-						var dev = App.Db.GetSettings(1);
+						var settings = App.Db.GetSettings(1);
 						if (isOffline == false)
 						{
-							App.nAdapter = new NetworkAdapter(selectedDevice, string.IsNullOrEmpty(selectedDevice.ServerURL)? dev.ServerURL : selectedDevice.ServerURL, dev.TcpPort, false);
+							App.nAdapter = new NetworkAdapter(selectedDevice, string.IsNullOrEmpty(selectedDevice.ServerURL)? settings.ServerURL : selectedDevice.ServerURL, settings.TcpPort, false);
 						}
 						else
 						{
-							App.nAdapter = new NetworkAdapter(selectedDevice, selectedDevice.IpAddressWifi, dev.PortInLocalNetwork, true);
+							App.nAdapter = new NetworkAdapter(selectedDevice, selectedDevice.IpAddressWifi, settings.PortInLocalNetwork, true);
 						}
 
 						// Handlers are attached before startConnection so that the connected
@@ -681,11 +681,10 @@ namespace pribeRo
 							CanSendNewType = false;
 							// The count of logics of this type on the device is sent together with
 							// the logic.
-							List<Logic> alarmLogic = App.Db.GetLogicForDeviceOfType(selectedDevice.RowId, selectedLogic.LogicType).ToList();
-							int au = alarmLogic.Count;
+							int numberOfLogics = App.Db.GetLogicForDeviceOfType(selectedDevice.RowId, selectedLogic.LogicType).ToList().Count;
 							selectedLogic.TypeOfCommandSended = 2;
 							currentAppState = APPLICATION_STATE.WaitingForResponse;
-							App.nAdapter.SendLogicConfiguration(selectedLogic, au);
+							App.nAdapter.SendLogicConfiguration(selectedLogic, numberOfLogics);
 						}
 						break;
 					case APPLICATION_STATE.SendLogicSucceeded:
@@ -1573,12 +1572,12 @@ namespace pribeRo
 					{
 						if (action.Equals(alarmLogic[i].Name))
 						{
-							TempAlarmLogic tempLoggingLogic = new TempAlarmLogic
+							TempAlarmLogic tempAlarmLogic = new TempAlarmLogic
 							{
 								BindingContext = alarmLogic[i]
 							};
-							tempLoggingLogic.DeviceChanged = OnChangedTemperature;
-							await Navigation.PushModalAsync(tempLoggingLogic);
+							tempAlarmLogic.DeviceChanged = OnChangedTemperature;
+							await Navigation.PushModalAsync(tempAlarmLogic);
 							break;
 						}
 					}
@@ -1604,12 +1603,12 @@ namespace pribeRo
 				}
 				else
 				{
-					TempAlarmLogic tempLoggingLogic = new TempAlarmLogic
+					TempAlarmLogic tempAlarmLogic = new TempAlarmLogic
 					{
 						BindingContext = alarmLogic[0]
 					};
-					tempLoggingLogic.DeviceChanged = OnChangedTemperature;
-					await Navigation.PushModalAsync(tempLoggingLogic);
+					tempAlarmLogic.DeviceChanged = OnChangedTemperature;
+					await Navigation.PushModalAsync(tempAlarmLogic);
 				}
 			}
 		}
@@ -1739,11 +1738,10 @@ namespace pribeRo
 
 							inputOutput = listOfOutputsInputs.First(x => x.Id == comming.Id);
 
-							var rrrr = inputOutput.TypeOfCommandSended;
 							// TypeOfCommandSended is read from the on-screen item, not from the
 							// echoed request: 1 marks a state switch and 2 marks a configuration
 							// send. Both paths set it before sending.
-							switch (rrrr)
+							switch (inputOutput.TypeOfCommandSended)
 							{
 								case 1: //poslali smo za stanje senzora da ga otpustimo, odgovor od centrale je:
 									{
@@ -1795,8 +1793,7 @@ namespace pribeRo
 						}
 						else if (reponse.Request.GetType() == typeof(Logic))
 						{
-							var requestType = (Logic)reponse.Request;
-							switch (requestType.TypeOfCommandSended)
+							switch (((Logic)reponse.Request).TypeOfCommandSended)
 							{
 
 								case 2: //dobili odgovor da je poslana logika u centralu
@@ -1892,11 +1889,11 @@ namespace pribeRo
 				{
 					InputOutput inputOutput = null;
 
-					XmlNode temp = searchInNode(node, "ID");
+					XmlNode idNode = searchInNode(node, "ID");
 
-					int signalId = temp != null ? int.Parse(temp.InnerText) : -1;
+					int signalId = idNode != null ? int.Parse(idNode.InnerText) : -1;
 
-					XmlNode temp1 = searchInNode(node, "ST");
+					XmlNode stateNode = searchInNode(node, "ST");
 
 					if (node.Name == "O") //trebali bi glasit "OUTPUS"
 					{
@@ -1911,7 +1908,7 @@ namespace pribeRo
 						
 						if (inputOutput != null)
 						{
-							inputOutput.CurrentStateValue = temp1 != null ? temp1.InnerText : "0";
+							inputOutput.CurrentStateValue = stateNode != null ? stateNode.InnerText : "0";
 							inputOutput = changePhoto(inputOutput);
 
 							if(tryOnView)
@@ -1932,7 +1929,7 @@ namespace pribeRo
 								InputOutput temperature = App.Db.GetInputOutputBySignalId(App.nAdapter.device.RowId, l.Signal, (int)InputOutput.TYPE.TEMP);
 								if (temperature != null)
 								{
-									temperature = changePhotoTemp(temperature, temp1 != null ? temp1.InnerText : "0");
+									temperature = changePhotoTemp(temperature, stateNode != null ? stateNode.InnerText : "0");
 									App.Db.UpdateInputOutput(temperature);
 
 								}
@@ -1957,7 +1954,7 @@ namespace pribeRo
 										var tempOutputOnScreen = listOfOutputsInputs.First(x => x.Id == tempOutput.Id);
 										if (tempOutputOnScreen != null)
 										{
-											tempOutputOnScreen = changePhotoTemp(tempOutputOnScreen, temp1 != null ? temp1.InnerText : "0");
+											tempOutputOnScreen = changePhotoTemp(tempOutputOnScreen, stateNode != null ? stateNode.InnerText : "0");
 										}
 									}
 								}
@@ -1980,7 +1977,7 @@ namespace pribeRo
 						
 						if (inputOutput != null)
 						{
-							inputOutput.CurrentStateValue = temp1 != null ? temp1.InnerText : "0";
+							inputOutput.CurrentStateValue = stateNode != null ? stateNode.InnerText : "0";
 							inputOutput = changePhoto(inputOutput);
 
 							if (tryOnView)
@@ -2051,7 +2048,7 @@ namespace pribeRo
 								// Same conversion as the list form: the comma is normalised and
 								// the value is formatted with "n1", so "19,04" shows as "19.0°C".
 								// A missing ST gives "0" with no unit.
-								inputOutput.CurrentStateValue = temp1 != null ? float.Parse(temp1.InnerText.Replace(",", "."), CultureInfo.InvariantCulture).ToString("n1") + "°C" : "0";
+								inputOutput.CurrentStateValue = stateNode != null ? float.Parse(stateNode.InnerText.Replace(",", "."), CultureInfo.InvariantCulture).ToString("n1") + "°C" : "0";
 								if (tryOnView)
 								{
 									updateIfViewIsOn(inputOutput);
@@ -2188,8 +2185,7 @@ namespace pribeRo
 			// adapter chooses between the database-only path and the on-screen path.
 			XmlNode node = xmlDoc.FirstChild;
 
-			string command = node.Name;
-			switch (command)
+			switch (node.Name)
 			{
 				case "INFO":
 					await updateOutputAndInput(node);
@@ -2335,13 +2331,12 @@ namespace pribeRo
 				{
 					// Keeps a new type from being sent while this one waits for confirmation.
 					CanSendNewType = false; //da se ne bi slalo novi typeState dok se sljedeci ne završi
-					List<Logic> alarmLogic = App.Db.GetLogicForDeviceOfType(selectedDevice.RowId, typeID).ToList();
-					int au = alarmLogic.Count;
+					int numberOfLogics = App.Db.GetLogicForDeviceOfType(selectedDevice.RowId, typeID).ToList().Count;
 
 					configurationDone.Reset();
 					logic.TypeOfCommandSended = 2;
 
-					App.nAdapter.SendLogicConfiguration(logic, au);
+					App.nAdapter.SendLogicConfiguration(logic, numberOfLogics);
 
 					configurationDone.WaitOne();
 				}
