@@ -419,8 +419,8 @@ namespace pribeRo
                         // The stored version is compared with the one the device just sent. -1
                         // means the device sent none, and then the local copy is opened without
                         // asking.
-                        int updatedVersionNumber = App.Db.GetDevice(selectedDevice.Id).VersionNumber;
-                        if (VersionNumber != -1 && updatedVersionNumber != VersionNumber)
+                        int storedVersionNumber = App.Db.GetDevice(selectedDevice.Id).VersionNumber;
+                        if (VersionNumber != -1 && storedVersionNumber != VersionNumber)
                         {
                             bool result = true;
                             // The dialog runs on the UI thread. Its callback sets the next state,
@@ -728,20 +728,20 @@ namespace pribeRo
 
                             currentState = (int)NETWORK_STATUS.WaitingForDeviceIsAvailableResponse;
                             selectedDevice = devices[currentDeviceIndex];
-                            String ipAddress = "";
+                            String serverUrl = "";
                             Settings tempSettings = App.Db.GetSettings(1);
                             deviceServerObject = App.Db.GetServerUrlForDeviceSerial(selectedDevice.SerialNumber);
                             // The device's own server URL is preferred, with the global server URL
                             // as the fallback.
                             if (deviceServerObject != null && !String.IsNullOrEmpty(deviceServerObject.ServerURL))
                             {
-                                ipAddress = deviceServerObject.ServerURL;
+                                serverUrl = deviceServerObject.ServerURL;
                             }
                             else
                             {
-                                ipAddress = tempSettings.ServerURL;
+                                serverUrl = tempSettings.ServerURL;
                             }
-                            App.nAdapter = new NetworkAdapter(selectedDevice, ipAddress, tempSettings.TcpPort, false);
+                            App.nAdapter = new NetworkAdapter(selectedDevice, serverUrl, tempSettings.TcpPort, false);
                             App.nAdapter.successfullyConnected += NAdapter_successfullyConnected;
                             App.nAdapter.errorDuringConnection += AfterErrorDuringConnected;
                             App.nAdapter.disconnected += afterDisconnected;
@@ -1019,10 +1019,10 @@ namespace pribeRo
                                         }
                                         break;
                                     case ("LOGICS"):
-                                        foreach (XmlNode outputNode in element.ChildNodes)
+                                        foreach (XmlNode logicNode in element.ChildNodes)
                                         {
                                             xmlDocSettings = new XmlDocument();
-                                            var xmldocInputOutput = xmlDocSettings.ImportNode(outputNode, true);
+                                            var xmldocInputOutput = xmlDocSettings.ImportNode(logicNode, true);
                                             xmlDocSettings.AppendChild(xmldocInputOutput);
                                             Logic logic = parseXmlAndGetLogic(xmlDocSettings, newDEviceRowId);
                                             if (App.Db.CreateLogic(logic) <= 0)
@@ -1086,9 +1086,9 @@ namespace pribeRo
                     // it (see CheckVersion).
                     string tempString = Encoding.ASCII.GetString(reponse.message);
                     Console.WriteLine(tempString);
-                    XmlDocument xmlYeah = new XmlDocument();
-                    xmlYeah.LoadXml(tempString);
-                    var xmlElement = xmlYeah.FirstChild;
+                    XmlDocument xmlDocument = new XmlDocument();
+                    xmlDocument.LoadXml(tempString);
+                    var xmlElement = xmlDocument.FirstChild;
                     var version = searchInNode(xmlElement, "V");
                     if (version != null)
                     {
@@ -1415,8 +1415,7 @@ namespace pribeRo
         {
             Logic logic = new Logic();
             logic.DeviceId = deviceRowId;
-            var XmlElement = xmlDoc.ChildNodes[0];
-            foreach (XmlNode xmlNode in XmlElement.ChildNodes)
+            foreach (XmlNode xmlNode in xmlDoc.ChildNodes[0].ChildNodes)
             {
                 switch (xmlNode.LocalName)
                 {
@@ -1675,7 +1674,7 @@ namespace pribeRo
         {
             var xmlElement = xmlDoc.FirstChild;
             var outputs = searchInNode(xmlElement, "OS");
-            var inputOutputs = searchInNode(xmlElement, "IS");
+            var inputs = searchInNode(xmlElement, "IS");
             var version = searchInNode(xmlElement, "V");
             int deviceSignal = 0;
             int onActivateLock = 0;
@@ -1730,15 +1729,15 @@ namespace pribeRo
 
                 }
             }
-            if (inputOutputs != null && inputOutputs.ChildNodes.Count > 0)
+            if (inputs != null && inputs.ChildNodes.Count > 0)
             {
-                foreach (XmlNode output in inputOutputs.ChildNodes)
+                foreach (XmlNode input in inputs.ChildNodes)
                 {
                     deviceSignal = -1;
                     imageNumber = -1;
                     inputOutput = null;
 
-                    foreach (XmlNode element in output.ChildNodes)
+                    foreach (XmlNode element in input.ChildNodes)
                     {
                         switch (element.LocalName)
                         {
@@ -1793,8 +1792,7 @@ namespace pribeRo
             InputOutput inputOutput = new InputOutput();
             inputOutput.TypeId = inputOutputType;
             inputOutput.DeviceId = deviceRowId;
-            var XmlElement = xmlDoc.FirstChild.ChildNodes[0];
-            foreach (XmlNode xmlNode in XmlElement.ChildNodes)
+            foreach (XmlNode xmlNode in xmlDoc.FirstChild.ChildNodes[0].ChildNodes)
             {
                 switch (xmlNode.LocalName)
                 {
@@ -1833,8 +1831,7 @@ namespace pribeRo
                         inputOutput.SubTypeId = int.Parse(xmlNode.InnerText);
                         break;
                     case("APP_IX"):
-                        int app = int.Parse(xmlNode.InnerText);
-                        inputOutput.PositionIndexInApp = app;
+                        inputOutput.PositionIndexInApp = int.Parse(xmlNode.InnerText);
                         break;
                 }
             }
@@ -1850,8 +1847,7 @@ namespace pribeRo
             InputOutput inputOutput = new InputOutput();
             inputOutput.TypeId = (int)InputOutput.TYPE.TEMP;
             inputOutput.DeviceId = deviceRowId;
-            var XmlElement = xmlDoc.FirstChild.ChildNodes[0];
-            foreach (XmlNode xmlNode in XmlElement.ChildNodes)
+            foreach (XmlNode xmlNode in xmlDoc.FirstChild.ChildNodes[0].ChildNodes)
             {
                 switch (xmlNode.LocalName)
                 {
