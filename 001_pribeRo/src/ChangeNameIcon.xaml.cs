@@ -48,9 +48,9 @@ namespace pribeRo
             // Null text counts as length zero, so an empty name is saved.
             if ((deviceName.Text?.Length ?? 0) > 31)
             {
-                var txt = await DisplayAlert("Konfiguracija!", "Naziv je prevelik, želite li promjeniti unos?", "Da", "Ne");
+                var answer = await DisplayAlert("Konfiguracija!", "Naziv je prevelik, želite li promjeniti unos?", "Da", "Ne");
                 // ostanak na stranici za korekciju
-                if (txt)
+                if (answer)
                 {
                     // Re-enabled only on this path, because the page stays open for another edit.
                     btnSave.IsEnabled = true;

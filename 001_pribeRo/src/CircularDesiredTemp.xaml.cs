@@ -61,16 +61,16 @@ namespace pribeRo
 
                 if (logic != null)
                 {
-                    var x = new TemperatureSettings(logic, deviceSerial);
+                    var settingsPage = new TemperatureSettings(logic, deviceSerial);
                     // Both callbacks re-enable the toolbar item; only a change marks the
                     // configuration for sending.
-                    x.UserDissmis = new EventHandler(AfterTemperatureSettingsDismiss);
-                    x.DeviceChanged = new EventHandler(AfterTemperatureSettings);
+                    settingsPage.UserDissmis = new EventHandler(AfterTemperatureSettingsDismiss);
+                    settingsPage.DeviceChanged = new EventHandler(AfterTemperatureSettings);
 
                     // The settings page shares this logic object, so edits made there show on this
                     // dial.
-                    x.BindingContext = BindingContext;
-                    Navigation.PushModalAsync(x);
+                    settingsPage.BindingContext = BindingContext;
+                    Navigation.PushModalAsync(settingsPage);
                 }
                 else
                     CanClickOnNavigation = true;

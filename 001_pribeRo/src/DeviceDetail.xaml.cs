@@ -50,11 +50,11 @@ namespace pribeRo
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
             //grid se puni sa views-ovima, prvi view je na koordinatama 0:0, drugi na koordinatama 0:1,...
             grid.Children.Add(new Label { Text = "Lozinka:",Margin=new Thickness(20, 10, 20, 0)}, 0, 0);
-            var serverUrl = new Entry { StyleId="serverUrl", TextColor = Color.FromRgba(0, 0, 0, 1), VerticalOptions = LayoutOptions.Center, Margin = new Thickness(0, 0, 20,0), BackgroundColor = Color.Transparent,  FontSize = 12 };
+            var passwordEntry = new Entry { StyleId="serverUrl", TextColor = Color.FromRgba(0, 0, 0, 1), VerticalOptions = LayoutOptions.Center, Margin = new Thickness(0, 0, 20,0), BackgroundColor = Color.Transparent,  FontSize = 12 };
             // The binding has no explicit source, so it resolves against the popup's inherited
-            // binding context, which is set to the selected device on line 19.
-            serverUrl.SetBinding(Entry.TextProperty, "Login");
-            grid.Children.Add(serverUrl, 1, 0);
+            // binding context, which is set to the selected device in the constructor.
+            passwordEntry.SetBinding(Entry.TextProperty, "Login");
+            grid.Children.Add(passwordEntry, 1, 0);
            
             return grid;
 

@@ -12,8 +12,8 @@ namespace pribeRo
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class OneSignalMessagesForm : ContentPage
     {
-        private List<OneSignalMessages> tags;
-        private ObservableCollection<OneSignalMessages> obsTags;
+        private List<OneSignalMessages> messages;
+        private ObservableCollection<OneSignalMessages> obsMessages;
         volatile bool operationOnMessages;
         /// <summary>
         /// The lock object is static, so all instances of this page share it.
@@ -25,7 +25,7 @@ namespace pribeRo
             InitializeComponent();
 
             Title = "Poruke alarma";
-            obsTags = new ObservableCollection<OneSignalMessages>();
+            obsMessages = new ObservableCollection<OneSignalMessages>();
         }
 
         async void btnClose_Clicked(object sender, EventArgs e)
@@ -48,9 +48,9 @@ namespace pribeRo
 
             App.Db.DeleteAllMessages();
             // Both lists are emptied before reloading because GetMessagesFromDataBase appends to
-            // obsTags rather than replacing its contents.
-            tags.Clear();
-            obsTags.Clear();
+            // obsMessages rather than replacing its contents.
+            messages.Clear();
+            obsMessages.Clear();
             GetMessagesFromDataBase();
 
             lock (_lockOperationOnMessages)
@@ -65,9 +65,9 @@ namespace pribeRo
             btnClose.Clicked += btnClose_Clicked;
             btnClearMessages.Clicked += btnClearMessages_Clicked;
             // GetMessagesFromDataBase appends, so the shown list is emptied before it reloads.
-            obsTags.Clear();
+            obsMessages.Clear();
             GetMessagesFromDataBase();
-            OneSignalListArray.ItemsSource = obsTags;
+            OneSignalListArray.ItemsSource = obsMessages;
             operationOnMessages = false;
             base.OnAppearing();
         }
@@ -94,10 +94,10 @@ namespace pribeRo
 
         public void GetMessagesFromDataBase()
         {
-            tags = App.Db.GetMessages().ToList();
-            // When no messages are stored, obsTags is left as it is.
-            if (tags != null && tags.Count > 0)
-                tags.ForEach(obsTags.Add);
+            messages = App.Db.GetMessages().ToList();
+            // When no messages are stored, obsMessages is left as it is.
+            if (messages != null && messages.Count > 0)
+                messages.ForEach(obsMessages.Add);
         }
 
         public async void OnDelete(object sender, EventArgs e)
@@ -122,8 +122,8 @@ namespace pribeRo
                 });
                 // The message leaves the lists only after the database reports exactly one deleted
                 // row, so what is shown matches what is stored.
-                tags.Remove(msg);
-                obsTags.Remove(msg);
+                messages.Remove(msg);
+                obsMessages.Remove(msg);
             }
             else
             {
