@@ -253,7 +253,7 @@ namespace pribeRo
             // = 3 and taken {0, 1, 3} the result is 2; with 0 to 3 all taken it is 4. ElementAt(0)
             // throws if every candidate is excluded. A last value below -2 makes the Range count
             // negative, and Range throws.
-            return Enumerable.Range(0, GetLastSignalNumberByTypeForDevice(deviceId, inputOutputType) + 2).Except(itemDatabase.GetMissingSignalIndex<InputOutput>(deviceId, inputOutputType).ToList()).ToList().ElementAt(0);
+            return Enumerable.Range(0, GetLastSignalNumberByTypeForDevice(deviceId, inputOutputType) + 2).Except(itemDatabase.GetUsedSignalIndexes<InputOutput>(deviceId, inputOutputType).ToList()).ToList().ElementAt(0);
         }
 
         public InputOutput GetInputOutputByPosition(int deviceId, int position)

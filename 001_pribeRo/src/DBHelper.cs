@@ -107,7 +107,7 @@ namespace pribeRo
         }
 
         // get all used signal indexes for specific device id and signal type
-        public IEnumerable<int> GetMissingSignalIndex<T>(int deviceId, int typeOfInputOutput) where T : InputOutput, new()
+        public IEnumerable<int> GetUsedSignalIndexes<T>(int deviceId, int typeOfInputOutput) where T : InputOutput, new()
         {
             lock (locker)
             {
