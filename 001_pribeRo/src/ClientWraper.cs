@@ -79,6 +79,10 @@ namespace pribeRo
 
 
         // message stuff
+        /// <summary>
+        /// Replaced with a new Reponse for every queued command, under _operationOnQueue: the
+        /// keep-alive and poll timers queue from their own threads, and would otherwise swap it.
+        /// </summary>
         Reponse response;
         Reponse sendingReponse;
         Reponse newMessageReceiveReponse;
@@ -415,12 +419,12 @@ namespace pribeRo
 
                         // Only a newly started sender gets a connection request at low priority,
                         // 1.
-                        response = new Reponse();
-                        response.Request = "REQUEST_FOR_CONNECTION";
-                        response.message = null;
-                        response.status = 0;
                         lock (_operationOnQueue)
                         {
+                            response = new Reponse();
+                            response.Request = "REQUEST_FOR_CONNECTION";
+                            response.message = null;
+                            response.status = 0;
                             MessageQueue.Add(new MessageToSend
                             {
                                 response = response,
@@ -466,12 +470,12 @@ namespace pribeRo
         /// </summary>
         public void sendGetConfigurationMessage()
         {
-            response = new Reponse();
-            response.Request = "<SETTINGS_GET>";
-            response.message = null;
-            response.status = 0;
             lock (_operationOnQueue)
             {
+                response = new Reponse();
+                response.Request = "<SETTINGS_GET>";
+                response.message = null;
+                response.status = 0;
                 MessageQueue.Add(new MessageToSend
                 {
                     response = response,
@@ -491,11 +495,11 @@ namespace pribeRo
         {
             if (!StopSending)
             {
-                response = new Reponse();
-                response.message = null;
-                response.status = 0;
-                response.Request = "REQUEST_FOR_CONNECTION";
                 lock (_operationOnQueue) {
+                    response = new Reponse();
+                    response.message = null;
+                    response.status = 0;
+                    response.Request = "REQUEST_FOR_CONNECTION";
                     MessageQueue.Add(new MessageToSend
                     {
                         response = response,
@@ -516,11 +520,11 @@ namespace pribeRo
         /// </summary>
         public void SendPIN(string pass)
         {
-            response = new Reponse();
-            response.Request = "USER_LOGIN";
             password = pass;
             lock (_operationOnQueue)
             {
+                response = new Reponse();
+                response.Request = "USER_LOGIN";
                 MessageQueue.Add(new MessageToSend
                 {
                     response = response,
@@ -534,10 +538,10 @@ namespace pribeRo
 
         public void ClearDeviceQueue()
         {
-            response = new Reponse();
-            response.Request = "CLEAR_QUEUE";
             lock (_operationOnQueue)
             {
+                response = new Reponse();
+                response.Request = "CLEAR_QUEUE";
                 MessageQueue.Add(new MessageToSend
                 {
                     response = response,
@@ -558,12 +562,12 @@ namespace pribeRo
         {
             if (!StopSending)
             {
-                response = new Reponse();
-                response.message = null;
-                response.status = 0;
-                response.Request = "keepAllive";
                 lock (_operationOnQueue)
                 {
+                    response = new Reponse();
+                    response.message = null;
+                    response.status = 0;
+                    response.Request = "keepAllive";
                     MessageQueue.Add(new MessageToSend
                     {
                         response = response,
@@ -646,11 +650,11 @@ namespace pribeRo
 
         public async Task GetTemperatureValue()
         {
-            response = new Reponse();
-            response.message = null;
-            response.status = 0;
-            response.Request = "T";
             lock (_operationOnQueue) { 
+                response = new Reponse();
+                response.message = null;
+                response.status = 0;
+                response.Request = "T";
                 MessageQueue.Add(new MessageToSend
                 {
                     response = response,
