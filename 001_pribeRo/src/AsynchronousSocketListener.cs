@@ -202,6 +202,10 @@ namespace pribeRo
 		static bool inProgress = false;
 
 		//Response
+		/// <summary>
+		/// Replaced with a new Reponse for every queued command, under _operationOnQueue: the
+		/// temperature timer and the receive thread queue from their own threads.
+		/// </summary>
 		Reponse response;
 		Reponse sendingResponse;
 		Reponse newMessageResponse;
@@ -292,11 +296,11 @@ namespace pribeRo
 
 		public void SendPIN(string pass)
 		{
-			response = new Reponse();
-			response.Request = "USER_LOGIN";
 			password = pass;
 			lock (_operationOnQueue)
 			{
+				response = new Reponse();
+				response.Request = "USER_LOGIN";
 				MessageQueue.Add(new MessageToSend()
 				{
 					response = response,
@@ -455,10 +459,10 @@ namespace pribeRo
 		/// </summary>
 		public void ClearDeviceQueue()
 		{
-			response = new Reponse();
-			response.Request = "CLEAR_QUEUE";
 			lock (_operationOnQueue)
 			{
+				response = new Reponse();
+				response.Request = "CLEAR_QUEUE";
 				MessageQueue.Add(new MessageToSend()
 				{
 					response = response,
@@ -923,10 +927,10 @@ namespace pribeRo
 		/// <returns>The temperature value.</returns>
 		public async Task GetTemperatureValue()
 		{
-			response = new Reponse();
-			response.Request = "T";
 			lock (_operationOnQueue)
 			{
+				response = new Reponse();
+				response.Request = "T";
 				MessageQueue.Add(new MessageToSend()
 				{
 					response = response,
