@@ -396,7 +396,8 @@ namespace pribeRo
 		/// <summary>
 		/// Runs on its own thread and polls currentAppState every 50 ms. Event handlers only set
 		/// the state and this loop does the work. Each case sets the next state before awaiting, so
-		/// a response that arrives during the await is not overwritten.
+		/// a response that arrives during the await is not overwritten, and before its toast, so a tap
+		/// made as the toast shows is not overwritten either.
 		/// </summary>
 		private async void ApplicationStateMachine()
 		{
@@ -427,8 +428,8 @@ namespace pribeRo
 						break;
 					case APPLICATION_STATE.RefreshError:
 						EnableListAndRemoveProgressBar();
-						writeToUI("Greška prilikom ažuriranja podataka");
 						currentAppState = APPLICATION_STATE.WaitingForAction;
+						writeToUI("Greška prilikom ažuriranja podataka");
 						break;
 					case APPLICATION_STATE.BackButtonPressed:
 						// Waits for any logic-sending thread to finish before the adapter is
@@ -656,8 +657,8 @@ namespace pribeRo
 						}
 						break;
 					case APPLICATION_STATE.ReadingLogicFailed:
-						writeToUI("Greška prilikom dohvaćanja podataka, molimo pokušajte ponovno!");
 						currentAppState = APPLICATION_STATE.WaitingForAction;
+						writeToUI("Greška prilikom dohvaćanja podataka, molimo pokušajte ponovno!");
 						break;
 					case APPLICATION_STATE.StartModalForChangingTemp:
 						// The dialog is only pushed while this page is visible; otherwise only the
@@ -698,13 +699,13 @@ namespace pribeRo
 						}
 						else
 						{
-							writeToUI("Postavke su uspješno pohranjene u uređaj!");
 							currentAppState = APPLICATION_STATE.WaitingForAction;
+							writeToUI("Postavke su uspješno pohranjene u uređaj!");
 						}
 						break;
 					case APPLICATION_STATE.SendLogicFailed:
-						writeToUI("Greška prilikom pohranjivanja podataka u uređaj!");
 						currentAppState = APPLICATION_STATE.WaitingForAction;
+						writeToUI("Greška prilikom pohranjivanja podataka u uređaj!");
 						break;
 					case APPLICATION_STATE.SendNewInputOutputConfiguration:
 						changedInputOutput.TypeOfCommandSended = 2;
@@ -719,20 +720,20 @@ namespace pribeRo
 						// The toast is shown once and the page takes taps again, so the user can
 						// try again.
 						CanPressAgain = true;
-						writeToUI("Konfiguracija nije uspješno spremljena, molimo pokušajte ponovno!");
 						currentAppState = APPLICATION_STATE.WaitingForAction;
+						writeToUI("Konfiguracija nije uspješno spremljena, molimo pokušajte ponovno!");
 						break;
 					case APPLICATION_STATE.SendDb:
 						currentAppState = APPLICATION_STATE.WaitingForResponse;
 						App.nAdapter.SendNewDb(selectedDevice.RowId);
 						break;
 					case APPLICATION_STATE.SendDbSucceeded:
-						writeToUI("Konfiguracija uspješno spremljena!");
 						currentAppState = APPLICATION_STATE.WaitingForAction;
+						writeToUI("Konfiguracija uspješno spremljena!");
 						break;
 					case APPLICATION_STATE.SendDbFailed:
-						writeToUI("Konfiguracija nije uspješno spremljena, molimo pokušajte ponovno!");
 						currentAppState = APPLICATION_STATE.WaitingForAction;
+						writeToUI("Konfiguracija nije uspješno spremljena, molimo pokušajte ponovno!");
 						break;
 					case APPLICATION_STATE.ExitThread:
 						return;
