@@ -396,8 +396,8 @@ namespace pribeRo
 		/// <summary>
 		/// Runs on its own thread and polls currentAppState every 50 ms. Event handlers only set
 		/// the state and this loop does the work. Each case sets the next state before awaiting, so
-		/// a response that arrives during the await is not overwritten, and before its toast, so a tap
-		/// made as the toast shows is not overwritten either.
+		/// a response that arrives during the await is not overwritten, and before its toast or
+		/// re-enabling the list, so a tap made as the page takes taps again is not overwritten.
 		/// </summary>
 		private async void ApplicationStateMachine()
 		{
@@ -413,7 +413,6 @@ namespace pribeRo
 						await App.nAdapter.GetAllStatusRefresh();
 						break;
 					case APPLICATION_STATE.RefreshSucceeded:
-						EnableListAndRemoveProgressBar();
 						// A refresh that follows a wake-from-pause also restarts temperature
 						// polling; the pause flag is cleared so this happens only once.
 						if (App.AppisInPause)
@@ -425,10 +424,11 @@ namespace pribeRo
 						{
 							currentAppState = APPLICATION_STATE.WaitingForAction;
 						}
+						EnableListAndRemoveProgressBar();
 						break;
 					case APPLICATION_STATE.RefreshError:
-						EnableListAndRemoveProgressBar();
 						currentAppState = APPLICATION_STATE.WaitingForAction;
+						EnableListAndRemoveProgressBar();
 						writeToUI("Greška prilikom ažuriranja podataka");
 						break;
 					case APPLICATION_STATE.BackButtonPressed:
